@@ -407,7 +407,7 @@ public sealed partial class AddinBridge
                     // several matches forget it; a missing signed copy is never followed.
                     var fresh = new Library(library().Root);
                     fresh.Reload();
-                    var matches = fresh.Items.Where(i => i.Kind == Library.ItemKind.ToSign && string.Equals(Path.GetFileName(i.Path), Path.GetFileName(file), StringComparison.OrdinalIgnoreCase)).ToList();
+                    var matches = fresh.Items.Where(i => i.Kind == Library.Kind.ToSign && string.Equals(Path.GetFileName(i.Path), Path.GetFileName(file), StringComparison.OrdinalIgnoreCase)).ToList();
                     if (matches.Count == 1)
                     {
                         request.ToSign = matches[0].Path;

@@ -16,6 +16,8 @@ public static partial class CertificateImport
 
     public sealed partial class ImportException : Exception
     {
+        public ImportException(Failure why) : base($"The certificate could not be imported: {why}") => Why = why;
+
         public Failure Why { get; }
     }
 

@@ -95,6 +95,43 @@ public sealed partial class LibrarySync
         }
     }
 
+    /// <summary>
+    /// Rounds until none is asked for during the last: a move still recorded is finished first.
+    /// </summary>
+    private Outcome Loop()
+    {
+        var cleared = false;
+        try
+        {
+            while (true)
+            {
+                if (place.CopyFrom is { } from)
+                {
+                    Copied = CopyLibrary(from, place.Root);
+                    place.CopyDone();
+                }
+                var outcome = Once(place.Cloud!);
+                lock (gate)
+                {
+                    // Cleared under the same lock that reads again, so no request falls between.
+                    if (!again)
+                    {
+                        running = null;
+                        cleared = true;
+                        return outcome;
+                    }
+                    again = false;
+                }
+            }
+        }
+        finally
+        {
+            if (!cleared) lock (gate) running = null;
+            // Raised after running is cleared, so windows see IsSyncing turn false.
+            Changed?.Invoke();
+        }
+    }
+
     private Outcome Once(string provider)
     {
         Outcome result;

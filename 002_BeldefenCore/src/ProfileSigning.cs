@@ -118,8 +118,8 @@ public static class ProfileSigning
         if (places.Count == 1) return (Sign(profile, places[0]), first);
         // Several places carry their own positions in Places, so the single-place page, rect and
         // field name are cleared.
-        var options = Sign(profile, places[0]) with { Page = null, Rect = null, FieldName = null };
-        options.Places = [.. places.Select((p, i) => new SignPlace(p.Page, p.Rect, i == 0 ? first : stamp(p.Rect)))];
+        var options = Sign(profile, places[0]) with { Page = null, Rect = null, FieldName = null,
+            Places = [.. places.Select((p, i) => new SignPlace(p.Page, p.Rect, i == 0 ? first : stamp(p.Rect)))] };
         return (options, first);
     }
 

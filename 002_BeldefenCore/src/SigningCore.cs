@@ -52,6 +52,30 @@ public static class SigningCore
         return Native.Take(h, length);
     }
 
+    public static byte[] SignWithKey(byte[] pdf, SignOptions options, byte[]? stamp, IReadOnlyList<X509Certificate2> chain, AsymmetricAlgorithm key)
+    {
+        // Each certificate's DER is pinned for the call, and the key travels as the callback's
+        // context.
+        var ders = chain.Select(c => c.RawData).ToList();
+        var pins = ders.Select(d => GCHandle.Alloc(d, GCHandleType.Pinned)).ToList();
+        var context = GCHandle.Alloc(key);
+        Native.SignCallback callback = SignWith;
+        try
+        {
+            Native.Check(Native.beldefen_sign_pdf(pdf, (nuint)pdf.Length, Native.C(JsonSerializer.Serialize(options, Json)),
+                stamp!, (nuint)(stamp?.Length ?? 0), [.. pins.Select(p => p.AddrOfPinnedObject())], [.. ders.Select(d => (nuint)d.Length)],
+                (nuint)ders.Count, callback, GCHandle.ToIntPtr(context), out var h, out var length, out var err), err);
+            return Native.Take(h, length);
+        }
+        finally
+        {
+            // The engine may call back until it returns, so the delegate lives until then.
+            GC.KeepAlive(callback);
+            context.Free();
+            foreach (var pin in pins) pin.Free();
+        }
+    }
+
     /// <summary>
     /// Signing callback for the native engine. The context is a GCHandle to an RSA or ECDsa key. It
     /// returns 0 on success, 1 if signing throws, 2 if the output buffer is too small, and 3 for
