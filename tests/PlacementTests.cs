@@ -48,4 +48,13 @@ public class PlacementTests
         Assert.InRange(found.Suggested.Rect.X, 99, 101);
         Assert.True(found.Suggested.Rect.Y + found.Suggested.Rect.Height < 500);
     }
+
+    [Fact]
+    public void PlacesAreSuggestedUnlessTheSettingsSayFalse()
+    {
+        var folder = Temp.Folder();
+        Assert.True(PlacementFinder.SuggestsPlaces(folder));
+        File.WriteAllText(Path.Combine(folder, "settings.json"), $"{{\"{PlacementFinder.SettingKey}\": false}}");
+        Assert.False(PlacementFinder.SuggestsPlaces(folder));
+    }
 }

@@ -11,9 +11,9 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Beldefen.Core;
-using Beldefen.Core.Profiles;
-using Beldefen.Core.CloudLibrary;
-using Beldefen.Core.CloudAccount;
+using static Beldefen.Core.Profiles;
+using static Beldefen.Core.CloudLibrary;
+using static Beldefen.Core.CloudAccount;
 using Microsoft.Windows.ApplicationModel.Resources;
 
 namespace Beldefen;
@@ -244,7 +244,7 @@ internal static class SignIn
     private static readonly string[] Schemes =
     [
         Registration.For(Provider.OneDrive).Scheme,
-        Registration.For(Provider.GoogleDrive).Scheme
+        Registration.For(Provider.Dropbox).Scheme
     ];
 
     private static string Folder => Path.Combine(LibraryPlace.DefaultStateFolder, "SignIn");
@@ -256,6 +256,19 @@ internal static class SignIn
     /// </summary>
     public static bool IsRedirect(string argument) =>
         Schemes.Any(scheme => argument.StartsWith(scheme + ":", StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Registers each redirect scheme with Windows for this program, so the browser hands a
+    /// sign-in's answer back to it.
+    /// </summary>
+    public static void Register()
+    {
+        string exe = Environment.ProcessPath!;
+        foreach (string scheme in Schemes)
+        {
+            Microsoft.Windows.AppLifecycle.ActivationRegistrationManager.RegisterForProtocolActivation(scheme, exe + ",0", "Beldefen", exe);
+        }
+    }
 
     /// <summary>The second launch's side: leave the URI where this copy is waiting.</summary>
     public static void Deliver(string redirect)

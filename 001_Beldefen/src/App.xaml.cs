@@ -4,7 +4,6 @@ using Windows.ApplicationModel.Activation;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using Windows.Storage.Pickers;
-using Windows.System;
 using Microsoft.Windows.AppLifecycle;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
@@ -132,7 +131,7 @@ public partial class App : Application
 
     public static string WordFailure(WordConversion.ConversionException error) => error.Why switch
     {
-        WordConversion.Reason.Failed => string.Format(L.Get("WordFailed"), error.Detail),
+        WordConversion.Reason.WordFailed => string.Format(L.Get("WordFailed"), error.Detail),
         WordConversion.Reason.MicrosoftFailed => string.Format(L.Get("WordMicrosoftFailed"), error.Detail),
         _ => L.Get("WordNoWay")
     };
@@ -161,10 +160,13 @@ public partial class App : Application
             ? p.Uri.OriginalString : null;
     }
 
-    protected async override void OnLaunched(LaunchActivatedEventArgs args)
+    protected async override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
         // Skip(1) drops the executable path.
         var arguments = Environment.GetCommandLineArgs().Skip(1).ToList();
+
+        // The redirect schemes are registered first, so a sign-in's answer comes back here.
+        SignIn.Register();
 
         // A sign-in redirect is handed on to whoever is waiting for it, and this instance exits.
         string? redirect = arguments.FirstOrDefault(SignIn.IsRedirect) ?? ProtocolActivation();

@@ -142,7 +142,7 @@ public sealed partial class DocumentView : UserControl
             {
                 XamlRoot = XamlRoot,
                 Title = L.Get("CantOpen"),
-                Content = error is PdfException { Why: PdfException.Kind.Protected }
+                Content = error is PdfException { Why: PdfException.Kind.Password }
                     ? L.Get("CantOpenPassword")
                     : error is PdfException ? L.Get("CantOpenUnreadable") : error.Message,
                 CloseButtonText = L.Get("OK"),
@@ -296,7 +296,7 @@ public sealed partial class DocumentView : UserControl
         Banner.Severity = SignatureSummary.Worst(summaries) switch
         {
             SignatureSummary.Verdict.Valid => InfoBarSeverity.Success,
-            SignatureSummary.Verdict.Suspect => InfoBarSeverity.Warning,
+            SignatureSummary.Verdict.Unknown => InfoBarSeverity.Warning,
             _ => InfoBarSeverity.Error,
         };
         Banner.Message = L.Banner(summaries);
@@ -329,7 +329,7 @@ public sealed partial class DocumentView : UserControl
         var (color, glyph) = summary.Status switch
         {
             SignatureSummary.Verdict.Valid => ("SystemFillColorSuccessBrush", "\uE73E"),
-            SignatureSummary.Verdict.Suspect => ("SystemFillColorCautionBrush", "\uE7BA"),
+            SignatureSummary.Verdict.Unknown => ("SystemFillColorCautionBrush", "\uE7BA"),
             _ => ("SystemFillColorCriticalBrush", "\uE711"),
         };
         var brush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[color];
@@ -454,6 +454,36 @@ public sealed partial class DocumentView : UserControl
     }
 
     void OnPlacingCancel(object sender, RoutedEventArgs e) => EndPlacing();
+
+    async void OnPlacingContinue(object sender, RoutedEventArgs e)
+    {
+        if (!Placing || documentPath is not { } path) return;
+        // Back gives null, and the boxes stay as they are.
+        if (await SignDialog.ShowAsync(XamlRoot, WindowHandle(), documentBytes, [.. places]) is not { } signed)
+            return;
+        string saved;
+        try
+        {
+            saved = SaveSigned(signed, path);
+        }
+        catch (Exception error)
+        {
+            // Nothing changes: the document and its boxes stay on screen.
+            await new ContentDialog
+            {
+                XamlRoot = XamlRoot,
+                Title = L.Get("NotSignedTitle"),
+                Content = error.Message,
+                CloseButtonText = L.Get("OK"),
+            }.ShowAsync();
+            return;
+        }
+        // Opening the signed copy ends placing.
+        await OpenAsync(saved);
+        SavedBar.Title = string.Format(L.Get("SignedAs"), Path.GetFileName(saved));
+        SavedBar.IsOpen = true;
+        Signed?.Invoke(saved);
+    }
 
     // MARK: Several boxes
 

@@ -28,24 +28,24 @@ internal static class Errors
         // Any other exception gets the generic text with a retry.
         if (error is not CoreException core)
             return (L.Get("ErrorOther"), Retry: true);
-        // Among core failures, only TimestampRejected, InvalidInput and unlisted values offer a
+        // Among core failures, only TimestampRefused, NotAPdf and unlisted values offer a
         // retry.
         return core.Failure switch
         {
-            CoreFailure.Encrypted => (L.Get("ErrorEncrypted"), Retry: false),
+            CoreFailure.EncryptedDocument => (L.Get("ErrorEncrypted"), Retry: false),
             CoreFailure.NoChangesAllowed => (L.Get("ErrorNoChangesAllowed"), Retry: false),
             CoreFailure.NoPages => (L.Get("ErrorNoPages"), Retry: false),
-            CoreFailure.Expired => (string.Format(L.Get("ErrorExpired"),
+            CoreFailure.CertificateExpired => (string.Format(L.Get("ErrorExpired"),
                 notAfter.ToLocalTime().ToString("D", CultureInfo.CurrentCulture)), Retry: false),
-            CoreFailure.UsageNotAllowed => (L.Get("ErrorNotForDocuments"), Retry: false),
-            CoreFailure.FieldSigned => (L.Get("ErrorFieldSigned"), Retry: false),
-            CoreFailure.Revoked => (L.Get("ErrorRevoked"), Retry: false),
+            CoreFailure.NotForDocumentSigning => (L.Get("ErrorNotForDocuments"), Retry: false),
+            CoreFailure.FieldAlreadySigned => (L.Get("ErrorFieldSigned"), Retry: false),
+            CoreFailure.CertificateRevoked => (L.Get("ErrorRevoked"), Retry: false),
             CoreFailure.Cancelled => (L.Get("ErrorCancelled"), Retry: false),
-            CoreFailure.Key => (L.Get("ErrorKeyDenied"), Retry: false),
-            CoreFailure.KeyLocked => (L.Get("ErrorNoPrivateKey"), Retry: false),
+            CoreFailure.KeyDenied => (L.Get("ErrorKeyDenied"), Retry: false),
+            CoreFailure.NoPrivateKey => (L.Get("ErrorNoPrivateKey"), Retry: false),
             CoreFailure.Network => (L.Get("ErrorNetwork"), Retry: false),
-            CoreFailure.TimestampRejected => (L.Get("ErrorTimestamp"), Retry: true),
-            CoreFailure.InvalidInput => (L.Get("ErrorNotAPdf"), Retry: true),
+            CoreFailure.TimestampRefused => (L.Get("ErrorTimestamp"), Retry: true),
+            CoreFailure.NotAPdf => (L.Get("ErrorNotAPdf"), Retry: true),
             _ => (L.Get("ErrorOther"), Retry: true),
         };
     }

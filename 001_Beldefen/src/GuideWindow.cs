@@ -246,7 +246,7 @@ public sealed class GuideWindow : Window
             // a certificate file.
             result.Message = L.Get(ex.Why switch
             {
-                CertificateImport.Failure.WrongSecret => "GuideWrongPassword",
+                CertificateImport.Failure.WrongPassword => "GuideWrongPassword",
                 CertificateImport.Failure.NoPrivateKey => "GuideNoPrivateKey",
                 _ => "GuideNotAFile",
             });

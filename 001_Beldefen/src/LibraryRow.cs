@@ -5,7 +5,7 @@ using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
-using Beldefen.Core.Library;
+using static Beldefen.Core.Library;
 using Windows.UI.Text;
 
 namespace Beldefen;
@@ -90,13 +90,13 @@ public sealed class LibraryRow : INotifyPropertyChanged
         : new SolidColorBrush(Colors.Transparent);
 
     /// <summary>
-    /// The chosen case comes before Ordinal, so a chosen Ordinal document shows the check mark.
+    /// The chosen case comes before Signed, so a chosen signed document shows the check mark.
     /// </summary>
     public string Glyph => Kind switch
     {
         Kinds.Folder => "\uE8B7", // Folder
         Kinds.Document when chosen => "\uE73A", // CheckMark
-        Kinds.Document when Item?.Kind == Beldefen.Core.Library.Kind.Ordinal => "\uE930",
+        Kinds.Document when Item?.Kind == Beldefen.Core.Library.Kind.Signed => "\uE930",
         Kinds.Document => "\uE8A5", // TextDocument
         _ => "",
     };
@@ -112,9 +112,9 @@ public sealed class LibraryRow : INotifyPropertyChanged
         {
             var resources = Application.Current.Resources;
             // Folders and any chosen row take the accent. Other rows are green only when their
-            // Item is Ordinal, and secondary otherwise.
+            // Item is signed, and secondary otherwise.
             var key = Kind != Kinds.Folder && !chosen
-                ? (Item?.Kind == Beldefen.Core.Library.Kind.Ordinal
+                ? (Item?.Kind == Beldefen.Core.Library.Kind.Signed
                     ? "SystemFillColorSuccessBrush"
                     : "TextFillColorSecondaryBrush")
                 : "AccentTextFillColorPrimaryBrush";

@@ -159,7 +159,7 @@ public sealed partial class LibraryWindow : Window
 		SyncBar.Message = last?.Kind switch
 		{
 			Core.LibrarySync.Kind.Offline => string.Format(L.Get("SyncOffline"), account),
-			Core.LibrarySync.Kind.SignedOut => string.Format(L.Get("SyncSignedOut"), account),
+			Core.LibrarySync.Kind.NotSignedIn => string.Format(L.Get("SyncSignedOut"), account),
 			Core.LibrarySync.Kind.SomeFailed => L.Get("SyncSomeFailed"),
 			Core.LibrarySync.Kind.Failed => string.Format(L.Get("SyncFailed"), account),
 			_ => "",
@@ -499,7 +499,7 @@ public sealed partial class LibraryWindow : Window
 		foreach (var row in AllRows().Where(r => r.Kind == LibraryRow.Kinds.Document && r.Item != null))
 			row.Chosen = chosen.Count > 1 && chosen.Contains(row.Item.Path);
 
-		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } to})
+		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } } to)
 			to.SignAllText = chosen.Count > 1 ? string.Format(L.Get("SignSelected"), chosen.Count) : L.Count("SignAllMenu", WaitingPaths(to).Count);
 
 		if (chosen.Count > 1)
@@ -542,7 +542,7 @@ public sealed partial class LibraryWindow : Window
 		if (chosen.Count == 0) return;
 		chosen.Clear();
 		foreach (var row in AllRows().Where(r => r.Chosen)) row.Chosen = false;
-		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } sign }) sign.SignAllText = L.Count("SignAllMenu", WaitingPaths(sign).Count);
+		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } } sign) sign.SignAllText = L.Count("SignAllMenu", WaitingPaths(sign).Count);
 		SignSelectedButton.Visibility = Visibility.Collapsed;
 	}
 
@@ -942,7 +942,7 @@ public sealed partial class LibraryWindow : Window
 			{
 				// Cancelling keeps the dialog open so the problem can be shown and the name fixed.
 				args.Cancel = true;
-				problem.Text = e.Why == LibraryException.Reason.Exists ? string.Format(L.Get("FolderExists"), e.Name) : L.Get("BadName");
+				problem.Text = e.Why == LibraryException.Reason.FolderExists ? string.Format(L.Get("FolderExists"), e.Name) : L.Get("BadName");
 				problem.Visibility = Visibility.Visible;
 			}
 		};

@@ -162,9 +162,9 @@ internal sealed class PlacementBox
             Height = HandleTouchSize,
             Background = new SolidColorBrush(Colors.Transparent),
             ManipulationMode = ManipulationModes.TranslateX | ManipulationModes.TranslateY,
-            HorizontalAlignment = corner is Placement.Handle.NorthWest or Placement.Handle.SouthWest
+            HorizontalAlignment = corner is Placement.Handle.TopLeft or Placement.Handle.BottomLeft
                 ? HorizontalAlignment.Left : HorizontalAlignment.Right,
-            VerticalAlignment = corner is Placement.Handle.NorthWest or Placement.Handle.NorthEast
+            VerticalAlignment = corner is Placement.Handle.TopLeft or Placement.Handle.TopRight
                 ? VerticalAlignment.Top : VerticalAlignment.Bottom,
             Margin = new Thickness(-HandleTouchSize / 2)
         };

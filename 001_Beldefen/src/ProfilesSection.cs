@@ -293,7 +293,7 @@ sealed class ProfilesSection
                 picture = prepared;
                 problem.Visibility = Visibility.Collapsed;
             }
-            catch (Core.CoreException e) when (e.Failure == Core.CoreFailure.NoUsableSignature)
+            catch (Core.CoreException e) when (e.Failure == Core.CoreFailure.NoInk)
             {
                 problem.Text = L.Get("NoInkFound");
                 problem.Visibility = Visibility.Visible;
@@ -401,9 +401,12 @@ sealed class ProfilesSection
             case After.Duplicate:
                 // The copy gets a fresh uppercase GUID and no Modified value, and carries whatever
                 // is typed now.
-                var copy = Edited() with { Id = Guid.NewGuid().ToString().ToUpperInvariant() };
-                copy.Name = string.Format(L.Get("CopyOf"), Edited().Name);
-                copy.Modified = null;
+                var copy = Edited() with
+                {
+                    Id = Guid.NewGuid().ToString().ToUpperInvariant(),
+                    Name = string.Format(L.Get("CopyOf"), Edited().Name),
+                    Modified = null,
+                };
                 // The original's edits are saved first. The copy is then appended to the list that
                 // save returned, so both end up stored.
                 Save();

@@ -178,7 +178,7 @@ public sealed class SettingsWindow : Microsoft.UI.Xaml.Window
         : sync.Last?.Kind switch
         {
           Beldefen.Core.LibrarySync.Kind.Offline => string.Format(L.Get("SyncOffline"), account.Info.Name),
-          Beldefen.Core.LibrarySync.Kind.SignedOut => string.Format(L.Get("SyncSignedOut"), account.Info.Name),
+          Beldefen.Core.LibrarySync.Kind.NotSignedIn => string.Format(L.Get("SyncSignedOut"), account.Info.Name),
           Beldefen.Core.LibrarySync.Kind.SomeFailed => L.Get("SyncSomeFailed"),
           Beldefen.Core.LibrarySync.Kind.Failed => string.Format(L.Get("SyncFailed"), account.Info.Name),
           _ when sync.LastGood is { } lastGood => string.Format(L.Get("LastSynced"), lastGood.ToString("t", System.Globalization.CultureInfo.CurrentCulture)),
@@ -210,7 +210,7 @@ public sealed class SettingsWindow : Microsoft.UI.Xaml.Window
 
       // Only offered after a SignedOut outcome. SignInAsync sees the same provider and skips the
       // move.
-      if (sync.Last?.Kind == Beldefen.Core.LibrarySync.Kind.SignedOut)
+      if (sync.Last?.Kind == Beldefen.Core.LibrarySync.Kind.NotSignedIn)
         actions.Children.Add(Button(L.Get("SignInAgain"), "signInAgain", () => SignInAsync(account.Provider)));
 
       actions.Children.Add(Button(

@@ -379,9 +379,9 @@ internal static class SeveralDialog
                     ? string.Format(L.Get("PlacedByHand"), entry.Placements[0].Page + 1)
                 : entry.Source switch
                 {
-                    PlacementFinder.Source.FormField => string.Format(L.Get("FoundSignatureField"), entry.Placements[0].FieldName, entry.Placements[0].Page + 1),
-                    PlacementFinder.Source.Underscores => string.Format(L.Get("FoundSignatureLine"), entry.Placements[0].Page + 1),
-                    PlacementFinder.Source.BelowLabel => string.Format(L.Get("FoundBelowLabel"), entry.Placements[0].Page + 1),
+                    PlacementFinder.Source.Field => string.Format(L.Get("FoundSignatureField"), entry.Placements[0].FieldName, entry.Placements[0].Page + 1),
+                    PlacementFinder.Source.Line => string.Format(L.Get("FoundSignatureLine"), entry.Placements[0].Page + 1),
+                    PlacementFinder.Source.Label => string.Format(L.Get("FoundBelowLabel"), entry.Placements[0].Page + 1),
                     _ => L.Get("CornerCheckIt"),
                 }) + suffix;
             place.Foreground = entry.NeedsCheck ? caution : secondary;
@@ -627,7 +627,7 @@ internal static class SeveralDialog
                     return saved.Task.GetAwaiter().GetResult();
                 },
                 error => error is IOException or UnauthorizedAccessException ? error.Message : Errors.ForSigning(error, chosen.NotAfter).Message,
-                error => error is CoreException c && c.Failure == CoreFailure.PlacementFailed,
+                error => error is CoreException c && c.Failure == CoreFailure.Cancelled,
                 entry => ui.TryEnqueue(() => UpdateRow(entry))));
 
             // Back on the UI thread after the await, so the controls can be touched.

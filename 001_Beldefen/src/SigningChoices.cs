@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Beldefen.Core;
-using Beldefen.Core.Profiles;
+using static Beldefen.Core.Profiles;
 
 namespace Beldefen;
 
@@ -72,7 +72,7 @@ internal sealed class SigningChoices
 			demo.Chain[0].GetNameInfo(X509NameType.SimpleName, false), null, demo.Chain[0].NotAfter,
 			false, true, null, ProfileSigning.Fingerprint(demo.Chain[0])!));
 
-		var profiles = await Task.Run(() => ProfileStore.Load(App.Place.SettingsFolder, L.Get("DefaultProfileName")));
+		var profiles = await Task.Run(() => Beldefen.Core.Profiles.Load(App.Place.SettingsFolder, L.Get("DefaultProfileName")));
 
 		return new SigningChoices
 		{

@@ -9,6 +9,20 @@ public static class PlacementFinder
 {
     public const string SettingKey = "settings.suggestPlaces";
 
+    /// <summary>
+    /// Whether the finder should look for places: settings.json in the settings folder, under
+    /// <see cref="SettingKey"/>. True when the file or the key is absent or unreadable.
+    /// </summary>
+    public static bool SuggestsPlaces(string settingsFolder)
+    {
+        try
+        {
+            var settings = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(Path.Combine(settingsFolder, "settings.json")));
+            return settings?[SettingKey]?.GetValue<bool>() ?? true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException) { return true; }
+    }
+
     public sealed record Result(Placement Suggested, Source Source);
 
     /// <summary>The strategy that arrived at the suggested place.</summary>
