@@ -55,7 +55,7 @@ static unsafe class ProfileStore
         {
             var id = (string?)profile["id"] ?? throw new EngineException(CoreFailure.Failed, "a profile has no id");
             profile["modified"] = before.TryGetValue(id, out var old) && Same(old, profile) ? old["modified"]?.DeepClone() : now;
-            list.Add(profile);
+            list.Add((JsonNode)profile);
         }
         var ids = list.Select(p => (string)p!["id"]!).ToList();
         var state = new JsonObject
