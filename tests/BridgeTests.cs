@@ -17,10 +17,7 @@ public class BridgeTests : IDisposable
     public BridgeTests()
     {
         bridge = new AddinBridge(() => library, "test") { Show = shown.Add };
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = SigningTests.FreePort();
         bridge.Start(port);
         http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
     }

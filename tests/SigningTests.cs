@@ -15,6 +15,15 @@ public class SigningTests
     static readonly (IReadOnlyList<X509Certificate2> Chain, AsymmetricAlgorithm Key) Demo = DemoIdentity.Load();
     static readonly PdfRect At = new(300, 100, 220, 66);
 
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     internal static byte[] Stamp(string name = "Demo Signer") => SigningCore.StandardStamp(new StampOptions { SignerName = name, Demo = true });
 
     internal static byte[] SignDemo(byte[] pdf, SignOptions? options = null, byte[]? stamp = null) =>
@@ -89,11 +98,7 @@ public class SigningTests
     [Fact]
     public void ATimestampFromTheAuthorityLandsInTheSignature()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var authority = new TimestampAuthority(port);
+        using var authority = new TimestampAuthority(FreePort());
         var signed = SignDemo(TestPdf.Page((72, 700, "Contract")), new SignOptions { Page = 0, Rect = At, TimestampURL = authority.Url });
         var attribute = Assert.Single(Signatures(signed)[0].SignerInfos[0].UnsignedAttributes.Cast<CryptographicAttributeObject>());
         Assert.Equal("1.2.840.113549.1.9.16.2.14", attribute.Oid.Value);

@@ -93,6 +93,26 @@ static class TestPdf
         return pdf.ToArray();
     }
 
+    /// <summary>The PDF with an incremental update that writes these objects.</summary>
+    public static byte[] Update(byte[] pdf, params (int Number, string Body)[] objects)
+    {
+        var text = Encoding.Latin1.GetString(pdf);
+        var prev = System.Text.RegularExpressions.Regex.Matches(text, @"startxref\s+(\d+)")[^1].Groups[1].Value;
+        var size = System.Text.RegularExpressions.Regex.Matches(text, @"/Size (\d+)").Max(m => int.Parse(m.Groups[1].Value));
+        var update = new StringBuilder();
+        var offsets = new List<(int, int)>();
+        foreach (var (number, body) in objects)
+        {
+            offsets.Add((number, pdf.Length + update.Length));
+            update.Append($"{number} 0 obj\n{body}\nendobj\n");
+        }
+        var xref = pdf.Length + update.Length;
+        update.Append("xref\n");
+        foreach (var (number, offset) in offsets) update.Append($"{number} 1\n{offset:D10} 00000 n \n");
+        update.Append($"trailer\n<< /Size {Math.Max(size, objects.Max(o => o.Number) + 1)} /Root 1 0 R /Prev {prev} >>\nstartxref\n{xref}\n%%EOF\n");
+        return [.. pdf, .. Encoding.Latin1.GetBytes(update.ToString())];
+    }
+
     static byte[] Row(byte type, long offset) => [type, (byte)(offset >> 16), (byte)(offset >> 8), (byte)offset, 0];
 
     static byte[] Deflate(string text)
