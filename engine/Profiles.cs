@@ -74,6 +74,16 @@ static unsafe class ProfileStore
         return state;
     }
 
+    /// <summary>
+    /// Stores a state as it is, modified dates included (a restore, a merge from the cloud); the
+    /// state it replaces becomes an earlier version.
+    /// </summary>
+    internal static void Put(string folder, JsonObject state)
+    {
+        if (Stored(folder) is { } current && !JsonNode.DeepEquals(current, state)) KeepVersion(folder, current);
+        Write(StateFile(folder), state.ToJsonString());
+    }
+
     /// <summary>Equal but for when they were modified.</summary>
     internal static bool Same(JsonObject a, JsonObject b)
     {
@@ -184,9 +194,7 @@ static unsafe class ProfileStore
         var version = History(folder).Select(v => v.Version).FirstOrDefault(v => (string?)v["date"] == date)
             ?? throw new EngineException(CoreFailure.Failed, $"There is no earlier version from {date}.");
         var state = new JsonObject { ["default"] = version["default"]?.DeepClone(), ["profiles"] = version["profiles"]!.DeepClone() };
-        // Restored as it was stored, modified dates included; the state it replaces becomes a version.
-        if (Stored(folder) is { } current && !JsonNode.DeepEquals(current, state)) KeepVersion(folder, current);
-        Write(StateFile(folder), state.ToJsonString());
+        Put(folder, state);
         *resultJson = Exports.Give(Answer(folder, state));
     });
 }
