@@ -473,6 +473,26 @@ static unsafe class CloudSync
             *resultJson = Exports.Give(Settings(drive, (string)options["folder"]!).ToJsonString());
         });
 
+    /// <summary>
+    /// A Word document to PDF through OneDrive: uploaded under a temporary name in the app folder,
+    /// downloaded converted, and the upload deleted whatever came of it.
+    /// </summary>
+    [UnmanagedCallersOnly(EntryPoint = "beldefen_word_to_pdf", CallConvs = [typeof(CallConvCdecl)])]
+    static int WordToPdf(byte* word, nuint wordLength, byte* optionsJson, delegate* unmanaged[Cdecl]<nint, int, byte*, nuint, nuint*, int> token, nint context,
+        nint* pdf, nuint* pdfLength, nint* error) => Exports.Run(error, () =>
+    {
+        var name = (string?)JsonNode.Parse(Exports.Text(optionsJson))!["name"] ?? "document.docx";
+        var drive = new CloudDrive("onedrive", token, context);
+        var temporary = $".beldefen-convert/{Guid.NewGuid():N}{Path.GetExtension(name)}";
+        drive.Upload(temporary, Exports.Bytes(word, wordLength));
+        try { *pdf = Exports.Give(drive.Download(temporary, "pdf"), pdfLength); }
+        finally
+        {
+            try { drive.Delete(temporary); }
+            catch (EngineException) { }
+        }
+    });
+
     [UnmanagedCallersOnly(EntryPoint = "beldefen_cloud_journal_move", CallConvs = [typeof(CallConvCdecl)])]
     static int JournalMove(byte* rootText, byte* fromText, byte* toText, nint* error) => Exports.Run(error, () =>
     {

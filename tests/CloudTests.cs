@@ -141,3 +141,37 @@ public class CloudTests
         Assert.Equal([copy], removed);
     }
 }
+
+[Collection("cloud")]
+public class WordTests
+{
+    static byte[] Docx(params string[] paragraphs)
+    {
+        var output = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(output, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+        using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>"
+                + string.Concat(paragraphs.Select(p => $"<w:p><w:r><w:t>{p}</w:t></w:r></w:p>")) + "</w:body></w:document>");
+        return output.ToArray();
+    }
+
+    [Fact]
+    public void AWordDocumentBecomesAPdfThroughOneDrive()
+    {
+        using var cloud = new Cloud();
+        var (pdf, made) = WordConversion.Convert(Docx("Service agreement", "Signed in Prague"), "Agreement.docx", _ => Cloud.Token);
+        Assert.Equal(WordConversion.Source.Microsoft, made);
+        using var document = new PdfDocument(pdf);
+        var text = new string(document.Text(0).Select(c => c.Character).ToArray());
+        Assert.Contains("Service agreement", text);
+        Assert.Contains("Signed in Prague", text);
+        // The upload is gone again.
+        Assert.Empty(Directory.EnumerateFiles(cloud.Files, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".ids.json")));
+
+        var noWay = Assert.Throws<WordConversion.ConversionException>(() => WordConversion.Convert(Docx("x"), "x.docx", null));
+        Assert.Equal(WordConversion.Reason.NoWay, noWay.Why);
+        var refused = Assert.Throws<WordConversion.ConversionException>(() => WordConversion.Convert("not a document"u8.ToArray(), "x.docx", _ => Cloud.Token));
+        Assert.Equal(WordConversion.Reason.MicrosoftFailed, refused.Why);
+        Assert.Contains("not be converted", refused.Detail);
+    }
+}
