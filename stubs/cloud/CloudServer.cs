@@ -27,19 +27,20 @@ public sealed class CloudServer : IDisposable
         Url = $"http://127.0.0.1:{port}";
         listener.Prefixes.Add(Url + "/");
         listener.Start();
-        _ = Task.Run(Serve);
+        _ = Serve(listener, Answer);
     }
 
     public void Dispose() => listener.Close();
 
-    async Task Serve()
+    /// <summary>Answers each request on its own task until the listener closes.</summary>
+    internal static async Task Serve(HttpListener listener, Action<HttpListenerContext> answer)
     {
         while (listener.IsListening)
         {
             HttpListenerContext context;
             try { context = await listener.GetContextAsync(); }
             catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
-            _ = Task.Run(() => Answer(context));
+            _ = Task.Run(() => answer(context));
         }
     }
 

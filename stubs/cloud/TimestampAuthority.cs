@@ -29,31 +29,23 @@ public sealed class TimestampAuthority : IDisposable
         Url = $"http://127.0.0.1:{port}/";
         listener.Prefixes.Add(Url);
         listener.Start();
-        _ = Task.Run(Serve);
+        _ = CloudServer.Serve(listener, Serve);
     }
 
     public void Dispose() => listener.Close();
 
-    async Task Serve()
+    void Serve(HttpListenerContext context)
     {
-        while (listener.IsListening)
+        using var body = new MemoryStream();
+        context.Request.InputStream.CopyTo(body);
+        if (!Rfc3161TimestampRequest.TryDecode(body.ToArray(), out var asked, out _))
+            context.Response.StatusCode = 400;
+        else
         {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
-            using var body = new MemoryStream();
-            await context.Request.InputStream.CopyToAsync(body);
-            if (!Rfc3161TimestampRequest.TryDecode(body.ToArray(), out var asked, out _))
-            {
-                context.Response.StatusCode = 400;
-                context.Response.Close();
-                continue;
-            }
-            var answer = Answer(asked);
             context.Response.ContentType = "application/timestamp-reply";
-            await context.Response.OutputStream.WriteAsync(answer);
-            context.Response.Close();
+            context.Response.OutputStream.Write(Answer(asked));
         }
+        context.Response.Close();
     }
 
     /// <summary>A granted TimeStampResp: status 0 and the signed token.</summary>
