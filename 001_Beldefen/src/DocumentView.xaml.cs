@@ -292,7 +292,7 @@ public sealed partial class DocumentView : UserControl
         foreach (var summary in summaries)
             SignatureList.Children.Add(Card(summary));
 
-        // Any verdict other than Valid or Suspect counts as an error.
+        // Any verdict other than Valid or Unknown counts as an error.
         Banner.Severity = SignatureSummary.Worst(summaries) switch
         {
             SignatureSummary.Verdict.Valid => InfoBarSeverity.Success,

@@ -208,7 +208,7 @@ public sealed class SettingsWindow : Microsoft.UI.Xaml.Window
       syncNow.IsEnabled = !sync.IsSyncing;
       actions.Children.Add(syncNow);
 
-      // Only offered after a SignedOut outcome. SignInAsync sees the same provider and skips the
+      // Only offered after a NotSignedIn outcome. SignInAsync sees the same provider and skips the
       // move.
       if (sync.Last?.Kind == Beldefen.Core.LibrarySync.Kind.NotSignedIn)
         actions.Children.Add(Button(L.Get("SignInAgain"), "signInAgain", () => SignInAsync(account.Provider)));
