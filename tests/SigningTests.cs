@@ -40,9 +40,11 @@ public class SigningTests
             int a = int.Parse(m.Groups[1].Value), b = int.Parse(m.Groups[2].Value), c = int.Parse(m.Groups[3].Value);
             // Each covers its own revision; the last one covers the whole file.
             Assert.True(b + c <= pdf.Length);
-            var hex = text.Substring(a + 1, b - a - 2).TrimEnd('0');
+            // The CMS is followed by zero padding up to the room kept: read as far as its DER says.
+            var contents = Convert.FromHexString(text.Substring(a + 1, b - a - 2));
+            System.Formats.Asn1.AsnDecoder.ReadEncodedValue(contents, System.Formats.Asn1.AsnEncodingRules.BER, out _, out _, out var length);
             var cms = new SignedCms(new ContentInfo([.. pdf.AsSpan(0, a), .. pdf.AsSpan(b, c)]), detached: true);
-            cms.Decode(Convert.FromHexString(hex.Length % 2 == 1 ? hex + "0" : hex));
+            cms.Decode(contents[..length]);
             cms.CheckSignature(verifySignatureOnly: true);
             found.Add(cms);
             end = b + c;
