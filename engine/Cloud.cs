@@ -432,7 +432,7 @@ static unsafe class CloudSync
                     var bytes = drive.Download(path);
                     if (!File.Exists(image) || !bytes.AsSpan().SequenceEqual(File.ReadAllBytes(image)))
                     {
-                        ProfileStore.Write(image, "");
+                        Directory.CreateDirectory(ProfileStore.ImagesFolder(folder));
                         File.WriteAllBytes(image, bytes);
                         downloaded++;
                     }

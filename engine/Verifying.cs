@@ -285,9 +285,10 @@ static unsafe class Verifying
         if (end >= now.Data.Length - 2 || now.Data.AsSpan((int)end).IndexOfAnyExcept(" \r\n\0"u8) < 0) return "";
         var then = new PdfFile(now.Data[..(int)end]);
         var level = 0;
-        var thenPages = then.Pages().Select(p => p.Ref.Number).ToHashSet();
+        var pages = then.Pages();
+        var thenPages = pages.Select(p => p.Ref.Number).ToHashSet();
         var thenContents = new HashSet<int>();
-        foreach (var (_, page, _) in then.Pages())
+        foreach (var (_, page, _) in pages)
             foreach (var c in page.GetValueOrDefault("Contents") switch { PdfRef one => [one], List<object?> many => many.OfType<PdfRef>(), _ => [] })
                 thenContents.Add(c.Number);
         var catalogNumber = ((PdfRef)now.Trailer["Root"]!).Number;
