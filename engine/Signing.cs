@@ -74,12 +74,13 @@ static unsafe class Signing
         var form = new PdfDict(file.Dict(catalog.GetValueOrDefault("AcroForm")) ?? []);
         var fields = new List<object?>((file.Resolve(form.GetValueOrDefault("Fields")) as List<object?>) ?? []);
         var (pageRef, page, box) = pages[pageIndex];
+        var turn = Rotation(file, page);
         if (fieldName is not null)
         {
             var (fieldRef, field) = FindField(file, fields, fieldName) ?? throw new EngineException(CoreFailure.Failed, $"There is no signature field named {fieldName}.");
             if (field.ContainsKey("V")) throw new EngineException(CoreFailure.FieldAlreadySigned, $"The field {fieldName} is already signed.");
             field = new PdfDict(field) { ["V"] = signatureRef };
-            if (stamp is not null) field["AP"] = new PdfDict { ["N"] = Appearance(update, stamp) };
+            if (stamp is not null) field["AP"] = new PdfDict { ["N"] = Appearance(update, stamp, turn) };
             update.Set(fieldRef, field);
         }
         else
@@ -100,11 +101,19 @@ static unsafe class Signing
             };
             if (stamp is not null && rect is not null)
             {
-                // Points on the page as shown, from its lower-left corner.
-                double x = (double)rect["x"]! + box[0], y = (double)rect["y"]! + box[1];
+                // Points on the page as shown, from its lower-left corner, turned back into the page's
+                // own space: /Rotate turns the page clockwise for showing.
+                double u = (double)rect["x"]!, v = (double)rect["y"]!, w = (double)rect["width"]!, h = (double)rect["height"]!;
+                var (x, y, width, height) = turn switch
+                {
+                    90 => (box[2] - v - h, box[1] + u, h, w),
+                    180 => (box[2] - u - w, box[3] - v - h, w, h),
+                    270 => (box[0] + v, box[3] - u - w, h, w),
+                    _ => (box[0] + u, box[1] + v, w, h),
+                };
                 widget["F"] = 4.0;
-                widget["Rect"] = new List<object?> { x, y, x + (double)rect["width"]!, y + (double)rect["height"]! };
-                widget["AP"] = new PdfDict { ["N"] = Appearance(update, stamp) };
+                widget["Rect"] = new List<object?> { x, y, x + width, y + height };
+                widget["AP"] = new PdfDict { ["N"] = Appearance(update, stamp, turn) };
             }
             var widgetRef = update.Add(widget);
             fields.Add(widgetRef);
@@ -166,8 +175,19 @@ static unsafe class Signing
         return null;
     }
 
-    /// <summary>The stamp PDF's page as a form XObject: its content, its resources copied in.</summary>
-    static PdfRef Appearance(PdfUpdate update, byte[] stamp)
+    /// <summary>The page's /Rotate, its own or inherited, as 0, 90, 180 or 270.</summary>
+    static int Rotation(PdfFile file, PdfDict page)
+    {
+        for (var (node, depth) = (page, 0); node is not null && depth < 64; node = file.Dict(node.GetValueOrDefault("Parent")), depth++)
+            if (file.Resolve(node.GetValueOrDefault("Rotate")) is double turn) return ((int)turn % 360 + 360) % 360;
+        return 0;
+    }
+
+    /// <summary>
+    /// The stamp PDF's page as a form XObject: its content, its resources copied in, turned back
+    /// against the page's rotation so that it reads upright as shown.
+    /// </summary>
+    static PdfRef Appearance(PdfUpdate update, byte[] stamp, int turn)
     {
         var source = new PdfFile(stamp);
         var (_, page, box) = source.Pages()[0];
@@ -189,6 +209,13 @@ static unsafe class Signing
             ["Type"] = new PdfName("XObject"),
             ["Subtype"] = new PdfName("Form"),
             ["BBox"] = box.Select(v => (object?)v).ToList(),
+            ["Matrix"] = turn switch
+            {
+                90 => new List<object?> { 0.0, 1.0, -1.0, 0.0, 0.0, 0.0 },
+                180 => new List<object?> { -1.0, 0.0, 0.0, -1.0, 0.0, 0.0 },
+                270 => new List<object?> { 0.0, -1.0, 1.0, 0.0, 0.0, 0.0 },
+                _ => new List<object?> { 1.0, 0.0, 0.0, 1.0, 0.0, 0.0 },
+            },
             ["Resources"] = Import(source, update, source.Resolve(page.GetValueOrDefault("Resources")) ?? new PdfDict(), map),
             ["Filter"] = new PdfName("FlateDecode"),
         };
@@ -214,7 +241,8 @@ static unsafe class Signing
 
     /// <summary>
     /// The document security store: the chain's certificates, and the revocation answers of those
-    /// certificates that name where to ask (OCSP, else CRL).
+    /// certificates that name where to ask (OCSP, else CRL). An answer that says the signer's
+    /// certificate is revoked refuses the signing.
     /// </summary>
     static PdfDict Dss(PdfFile file, PdfUpdate update, PdfDict catalog, IReadOnlyList<X509Certificate2> chain)
     {
@@ -228,13 +256,55 @@ static unsafe class Signing
         {
             certs.Add(Stream(chain[i].RawData));
             var issuer = i + 1 < chain.Count ? chain[i + 1] : null;
-            if (issuer is not null && Ocsp(chain[i], issuer) is { } answer) ocsps.Add(Stream(answer));
-            else foreach (var url in CrlUrls(chain[i])) crls.Add(Stream(Fetch(HttpMethod.Get, url, null, null)));
+            if (issuer is not null && Ocsp(chain[i], issuer) is { } answer)
+            {
+                if (i == 0 && OcspRevoked(answer, chain[0])) throw Revoked(chain[0]);
+                ocsps.Add(Stream(answer));
+            }
+            else foreach (var url in CrlUrls(chain[i]))
+            {
+                var crl = Fetch(HttpMethod.Get, url, null, null);
+                // The builder loads the list as it is; taking the signer's entry out tells whether it is listed.
+                if (i == 0 && CertificateRevocationListBuilder.Load(crl, out _).RemoveEntry(chain[0].SerialNumberBytes.Span)) throw Revoked(chain[0]);
+                crls.Add(Stream(crl));
+            }
         }
         dss["Certs"] = certs;
         dss["OCSPs"] = ocsps;
         dss["CRLs"] = crls;
         return dss;
+    }
+
+    static EngineException Revoked(X509Certificate2 certificate) =>
+        new(CoreFailure.CertificateRevoked, $"The certificate of {certificate.GetNameInfo(X509NameType.SimpleName, false)} is revoked.");
+
+    /// <summary>Whether an OCSP answer gives the certificate's status as revoked.</summary>
+    static bool OcspRevoked(byte[] answer, X509Certificate2 certificate)
+    {
+        var response = new AsnReader(answer, AsnEncodingRules.DER).ReadSequence();
+        response.ReadEncodedValue();
+        // An answer that is not successful carries no responses.
+        if (!response.HasData) return false;
+        var bytes = response.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0)).ReadSequence();
+        bytes.ReadObjectIdentifier();
+        var data = new AsnReader(bytes.ReadOctetString(), AsnEncodingRules.DER).ReadSequence().ReadSequence();
+        // version [0] when present, responderID, producedAt, then the responses.
+        if (data.PeekTag() is { TagClass: TagClass.ContextSpecific, TagValue: 0 }) data.ReadEncodedValue();
+        data.ReadEncodedValue();
+        data.ReadEncodedValue();
+        var responses = data.ReadSequence();
+        while (responses.HasData)
+        {
+            var single = responses.ReadSequence();
+            var id = single.ReadSequence();
+            id.ReadEncodedValue();
+            id.ReadEncodedValue();
+            id.ReadEncodedValue();
+            // certStatus: good [0], revoked [1], unknown [2].
+            if (id.ReadIntegerBytes().Span.SequenceEqual(certificate.SerialNumberBytes.Span))
+                return single.PeekTag() is { TagClass: TagClass.ContextSpecific, TagValue: 1 };
+        }
+        return false;
     }
 
     static byte[] Fetch(HttpMethod method, string url, byte[]? body, string? type)
@@ -457,6 +527,11 @@ static unsafe class Signing
                 {
                     return key is RSA rsa ? rsa.SignData(message, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
                         : ((ECDsa)key).SignData(message, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+                }
+                // The signer cancelled the key's PIN or consent prompt: ERROR_CANCELLED, SCARD_W_CANCELLED_BY_USER.
+                catch (CryptographicException cancelled) when (cancelled.HResult is unchecked((int)0x800704C7) or unchecked((int)0x8010006E))
+                {
+                    throw new EngineException(CoreFailure.Cancelled, cancelled.Message);
                 }
                 catch (CryptographicException denied) { throw new EngineException(CoreFailure.KeyDenied, denied.Message); }
             };

@@ -112,6 +112,71 @@ public class SigningTests
         Assert.Equal(CoreFailure.Network, gone.Failure);
     }
 
+    [Fact]
+    public void OnARotatedPageTheStampSitsWhereItWasPlaced()
+    {
+        // A blank page turned a quarter clockwise: shown 842 wide and 595 high.
+        var rotated = TestPdf.Update(TestPdf.Page(), (5, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Rotate 90 >>"));
+        var at = new PdfRect(500, 60, 220, 66);
+        using var document = new PdfDocument(SignDemo(rotated, new SignOptions { Page = 0, Rect = at }));
+        var widget = Assert.Single(document.SignatureWidgets());
+        Assert.Equal(0, widget.Page);
+        Assert.Equal(at.X, widget.Rect.X, 1.0);
+        Assert.Equal(at.Y, widget.Rect.Y, 1.0);
+        Assert.Equal(at.Width, widget.Rect.Width, 1.0);
+        Assert.Equal(at.Height, widget.Rect.Height, 1.0);
+        var page = document.Render(0, 1);
+        Assert.Equal((842, 595), (page.Width, page.Height));
+        bool inside = false, outside = false;
+        for (int y = 0; y < page.Height; y++)
+            for (int x = 0; x < page.Width; x++)
+            {
+                if (Enumerable.Range(0, 3).All(c => page.Bgra[(y * page.Width + x) * 4 + c] >= 200)) continue;
+                var shownY = page.Height - y;
+                if (x >= at.X - 1 && x <= at.X + at.Width + 1 && shownY >= at.Y - 1 && shownY <= at.Y + at.Height + 1) inside = true;
+                else outside = true;
+            }
+        Assert.True(inside);
+        Assert.False(outside);
+    }
+
+    [Fact]
+    public async Task ARevokedCertificateRefusesWithLongTermValidation()
+    {
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Test Revoking CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
+        caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        var port = FreePort();
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=Revoked Signer", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
+        request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([$"http://127.0.0.1:{port}/ca.crl"]));
+        using var leaf = request.Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddMonths(6), [1, 2, 3, 4]);
+
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        // One request each: the list the CA publishes, with or without the leaf on it.
+        async Task Publish(bool listed)
+        {
+            var crl = new CertificateRevocationListBuilder();
+            if (listed) crl.AddEntry(leaf);
+            var context = await server.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync(crl.Build(ca, 1, DateTimeOffset.Now.AddDays(7), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            context.Response.Close();
+        }
+        var options = new SignOptions { Page = 0, Rect = At, LongTermValidation = true };
+        var published = Publish(true);
+        var refused = Assert.Throws<CoreException>(() => SigningCore.SignWithKey(TestPdf.Page((72, 700, "Contract")), options, Stamp(), [leaf, ca], key));
+        Assert.Equal(CoreFailure.CertificateRevoked, refused.Failure);
+        await published;
+        published = Publish(false);
+        Assert.Single(Signatures(SigningCore.SignWithKey(TestPdf.Page((72, 700, "Contract")), options, Stamp(), [leaf, ca], key)));
+        await published;
+    }
+
     static (IReadOnlyList<X509Certificate2>, RSA) Own(DateTimeOffset from, DateTimeOffset to, X509KeyUsageFlags usage)
     {
         var key = RSA.Create(2048);
