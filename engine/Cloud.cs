@@ -382,7 +382,8 @@ static unsafe class CloudSync
 
     /// <summary>
     /// The profiles and their pictures with Settings/ in the app folder: merged by id, the newer
-    /// modified winning.
+    /// modified winning, in the cloud's order with the profiles new here after them. Each side keeps
+    /// its own default; each is written only when the other has something new or newer for it.
     /// </summary>
     internal static JsonObject Settings(CloudDrive drive, string folder)
     {
@@ -392,42 +393,38 @@ static unsafe class CloudSync
         var remote = drive.List().Where(i => i.Path.StartsWith("Settings/", StringComparison.Ordinal)).ToDictionary(i => i.Path);
         var theirs = remote.ContainsKey("Settings/profiles.json") ? JsonNode.Parse(drive.Download("Settings/profiles.json"))!.AsObject() : null;
         var ours = ProfileStore.Stored(folder);
-        var merged = new Dictionary<string, JsonObject>();
-        var cameFrom = new Dictionary<string, bool>();
-        foreach (var (side, remoteSide) in new[] { (ours, false), (theirs, true) })
-            foreach (var profile in side?["profiles"]?.AsArray().OfType<JsonObject>() ?? [])
-            {
-                var id = (string)profile["id"]!;
-                if (merged.TryGetValue(id, out var known) && string.CompareOrdinal((string?)known["modified"], (string?)profile["modified"]) >= 0) continue;
-                merged[id] = (JsonObject)profile.DeepClone();
-                cameFrom[id] = remoteSide;
-            }
-        var ids = merged.Keys.ToList();
-        var preferred = (string?)ours?["default"] ?? (string?)theirs?["default"];
-        var state = new JsonObject
+        static List<JsonObject> Listed(JsonObject? side) => side?["profiles"]?.AsArray().OfType<JsonObject>().ToList() ?? [];
+        var mine = Listed(ours).ToDictionary(p => (string)p["id"]!);
+        var cloud = Listed(theirs).ToDictionary(p => (string)p["id"]!);
+        var ids = Listed(theirs).Concat(Listed(ours)).Select(p => (string)p["id"]!).Distinct().ToList();
+        // Above 0 the cloud's profile is new or newer, below 0 this computer's, 0 in step.
+        var newer = ids.ToDictionary(id => id, id => !mine.TryGetValue(id, out var here) ? 1 : !cloud.TryGetValue(id, out var there) ? -1
+            : Math.Sign(string.CompareOrdinal((string?)there["modified"], (string?)here["modified"])));
+        var profiles = new JsonArray([.. ids.Select(id => (newer[id] > 0 ? cloud[id] : mine[id]).DeepClone())]);
+        JsonObject State(JsonObject? own, JsonObject? other) => new()
         {
-            ["default"] = preferred is not null && merged.ContainsKey(preferred) ? preferred : ids.FirstOrDefault(),
-            ["profiles"] = new JsonArray([.. merged.Values.Select(p => (JsonNode)p)]),
+            ["default"] = new[] { (string?)own?["default"], (string?)other?["default"] }.FirstOrDefault(d => d is not null && ids.Contains(d)) ?? ids.FirstOrDefault(),
+            ["profiles"] = profiles.DeepClone(),
         };
-        if (ours is null || !JsonNode.DeepEquals(ours, state))
+        if (newer.Values.Any(n => n > 0))
         {
-            ProfileStore.Put(folder, state);
-            downloaded += cameFrom.Count(c => c.Value);
+            ProfileStore.Put(folder, State(ours, theirs));
+            downloaded += newer.Values.Count(n => n > 0);
         }
-        if (theirs is null || !JsonNode.DeepEquals(theirs, state))
+        if (newer.Values.Any(n => n < 0))
         {
-            drive.Upload("Settings/profiles.json", Encoding.UTF8.GetBytes(state.ToJsonString()));
-            written += cameFrom.Count(c => !c.Value);
+            drive.Upload("Settings/profiles.json", Encoding.UTF8.GetBytes(State(theirs, ours).ToJsonString()));
+            written += newer.Values.Count(n => n < 0);
         }
-        // Pictures follow the side whose profile won; one only on one side goes to the other.
+        // Pictures follow the side whose profile is newer, and go up only when they differ; one only
+        // on one side goes to the other.
         foreach (var id in ids)
         {
             var path = $"Settings/images/{id}.png";
             var image = ProfileStore.Image(folder, id);
-            var fromThere = cameFrom[id];
             try
             {
-                if (remote.ContainsKey(path) && (fromThere || !File.Exists(image)))
+                if (remote.ContainsKey(path) && (newer[id] > 0 || !File.Exists(image)))
                 {
                     var bytes = drive.Download(path);
                     if (!File.Exists(image) || !bytes.AsSpan().SequenceEqual(File.ReadAllBytes(image)))
@@ -437,7 +434,7 @@ static unsafe class CloudSync
                         downloaded++;
                     }
                 }
-                else if (File.Exists(image) && (!fromThere || !remote.ContainsKey(path)))
+                else if (File.Exists(image) && (!remote.ContainsKey(path) || newer[id] < 0 && !drive.Download(path).AsSpan().SequenceEqual(File.ReadAllBytes(image))))
                 {
                     drive.Upload(path, File.ReadAllBytes(image));
                     written++;

@@ -80,25 +80,42 @@ public class CloudTests
         Assert.False(File.Exists(moved));
     }
 
-    [Fact]
-    public void AProfileEditedOnOneMachineWinsOnTheOther()
+    [Theory]
+    [InlineData("onedrive")]
+    [InlineData("dropbox")]
+    public void TwoMachinesSettleOnTheirProfilesAndAnEditWins(string provider)
     {
         using var cloud = new Cloud();
-        string a = Temp.Folder(), b = Temp.Folder();
-        var first = Profiles.Load(Path.Combine(a, "Settings"), "Jana").DefaultProfile;
-        Profiles.SetImage(Path.Combine(a, "Settings"), first.Id, [1, 2, 3]);
-        Assert.Equal(2, Profiles.Sync("dropbox", a, Path.Combine(a, "Settings"), _ => Cloud.Token).Written);
-        var got = Profiles.Sync("dropbox", b, Path.Combine(b, "Settings"), _ => Cloud.Token);
-        Assert.Equal(2, got.Downloaded);
-        var onB = Profiles.Load(Path.Combine(b, "Settings"));
-        Assert.Equal(("Jana", first.Id), (onB.DefaultProfile.Name, onB.Default));
-        Assert.Equal([1, 2, 3], File.ReadAllBytes(onB.Images[first.Id]));
+        string a = Path.Combine(Temp.Folder(), "Settings"), b = Path.Combine(Temp.Folder(), "Settings");
+        Profiles.SyncReport Sync(string folder) => Profiles.Sync(provider, Path.GetDirectoryName(folder)!, folder, _ => Cloud.Token);
+        var jana = Profiles.Load(a, "Jana").DefaultProfile;
+        Profiles.SetImage(a, jana.Id, [1, 2, 3]);
+        var petr = Profiles.Load(b, "Petr").DefaultProfile;
+        Assert.Equal(2, Sync(a).Written);
+        var got = Sync(b);
+        Assert.Equal((2, 1), (got.Downloaded, got.Written));
+        Assert.Equal(1, Sync(a).Downloaded);
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Profiles.Load(b).Images[jana.Id]));
 
-        Thread.Sleep(20);
-        Profiles.Save(Path.Combine(b, "Settings"), [onB.DefaultProfile with { Reason = "Approved" }], first.Id);
-        Profiles.Sync("dropbox", b, Path.Combine(b, "Settings"), _ => Cloud.Token);
-        Profiles.Sync("dropbox", a, Path.Combine(a, "Settings"), _ => Cloud.Token);
-        Assert.Equal("Approved", Profiles.Load(Path.Combine(a, "Settings")).DefaultProfile.Reason);
+        // In step: idle rounds move nothing, and each machine keeps its own default.
+        var shared = new FileInfo(Path.Combine(cloud.Files, "Settings", "profiles.json"));
+        var before = (File.ReadAllText(shared.FullName), shared.LastWriteTimeUtc);
+        foreach (var folder in new[] { a, b, a, b })
+        {
+            var idle = Sync(folder);
+            Assert.Equal((0, 0), (idle.Written, idle.Downloaded));
+        }
+        shared.Refresh();
+        Assert.Equal(before, (File.ReadAllText(shared.FullName), shared.LastWriteTimeUtc));
+        Assert.Equal((jana.Id, petr.Id), (Profiles.Load(a).Default, Profiles.Load(b).Default));
+
+        // An edit on one arrives on the other, its unchanged picture not sent again.
+        var onB = Profiles.Load(b);
+        Profiles.Save(b, onB.All.Select(p => p.Id == jana.Id ? p with { Reason = "Approved" } : p), petr.Id);
+        Assert.Equal(1, Sync(b).Written);
+        var arrived = Sync(a);
+        Assert.Equal((1, 0), (arrived.Downloaded, arrived.Written));
+        Assert.Equal("Approved", Profiles.Load(a).DefaultProfile.Reason);
     }
 
     [Fact]
