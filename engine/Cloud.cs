@@ -394,9 +394,10 @@ static unsafe class CloudSync
         var theirs = remote.ContainsKey("Settings/profiles.json") ? JsonNode.Parse(drive.Download("Settings/profiles.json"))!.AsObject() : null;
         var ours = ProfileStore.Stored(folder);
         static List<JsonObject> Listed(JsonObject? side) => side?["profiles"]?.AsArray().OfType<JsonObject>().ToList() ?? [];
-        var mine = Listed(ours).ToDictionary(p => (string)p["id"]!);
-        var cloud = Listed(theirs).ToDictionary(p => (string)p["id"]!);
-        var ids = Listed(theirs).Concat(Listed(ours)).Select(p => (string)p["id"]!).Distinct().ToList();
+        List<JsonObject> listedHere = Listed(ours), listedThere = Listed(theirs);
+        var mine = listedHere.ToDictionary(p => (string)p["id"]!);
+        var cloud = listedThere.ToDictionary(p => (string)p["id"]!);
+        var ids = listedThere.Concat(listedHere).Select(p => (string)p["id"]!).Distinct().ToList();
         // Above 0 the cloud's profile is new or newer, below 0 this computer's, 0 in step.
         var newer = ids.ToDictionary(id => id, id => !mine.TryGetValue(id, out var here) ? 1 : !cloud.TryGetValue(id, out var there) ? -1
             : Math.Sign(string.CompareOrdinal((string?)there["modified"], (string?)here["modified"])));
@@ -406,15 +407,16 @@ static unsafe class CloudSync
             ["default"] = new[] { (string?)own?["default"], (string?)other?["default"] }.FirstOrDefault(d => d is not null && ids.Contains(d)) ?? ids.FirstOrDefault(),
             ["profiles"] = profiles.DeepClone(),
         };
-        if (newer.Values.Any(n => n > 0))
+        int cameDown = newer.Values.Count(n => n > 0), goesUp = newer.Values.Count(n => n < 0);
+        if (cameDown > 0)
         {
             ProfileStore.Put(folder, State(ours, theirs));
-            downloaded += newer.Values.Count(n => n > 0);
+            downloaded += cameDown;
         }
-        if (newer.Values.Any(n => n < 0))
+        if (goesUp > 0)
         {
             drive.Upload("Settings/profiles.json", Encoding.UTF8.GetBytes(State(theirs, ours).ToJsonString()));
-            written += newer.Values.Count(n => n < 0);
+            written += goesUp;
         }
         // Pictures follow the side whose profile is newer, and go up only when they differ; one only
         // on one side goes to the other.
