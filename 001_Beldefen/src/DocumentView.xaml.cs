@@ -260,6 +260,9 @@ public sealed partial class DocumentView : UserControl
     /// </summary>
     async Task VerifyAsync(byte[] documentBytes)
     {
+        // Another file opened, or the view cleared, since these bytes were read: their verdict
+        // belongs to no document on screen, here and once verification returns.
+        if (documentBytes != this.documentBytes) return;
         Banner.IsOpen = false;
         SignatureList.Children.Clear();
         SignatureList.Children.Add(new ProgressRing { IsActive = true, HorizontalAlignment = HorizontalAlignment.Left });
@@ -275,12 +278,14 @@ public sealed partial class DocumentView : UserControl
         }
         catch (Exception error)
         {
+            if (documentBytes != this.documentBytes) return;
             SignatureList.Children.Clear();
             SignatureList.Children.Add(new TextBlock { Text = L.Get("CantReadSignatures"), Style = Style("BodyStrongTextBlockStyle") });
             SignatureList.Children.Add(new TextBlock { Text = error.Message, TextWrapping = TextWrapping.Wrap });
             return;
         }
 
+        if (documentBytes != this.documentBytes) return;
         SignatureList.Children.Clear();
         if (summaries.Count == 0)
         {

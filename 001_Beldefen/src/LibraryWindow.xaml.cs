@@ -837,7 +837,9 @@ public sealed partial class LibraryWindow : Window
 			{
 				if (!WordConversion.IsWord(file)) { paths.Add(file); continue; }
 
-				var pdf = Path.Combine(scratch, Path.GetFileNameWithoutExtension(file) + ".pdf");
+				// A folder of its own per file, numbered by its place in the list, so two Words
+				// sharing a name never write the same temporary PDF.
+				var pdf = Path.Combine(scratch, paths.Count.ToString(), Path.GetFileNameWithoutExtension(file) + ".pdf");
 				try
 				{
 					var content = await Task.Run(() => App.ConvertWord(File.ReadAllBytes(file), Path.GetFileName(file)));
