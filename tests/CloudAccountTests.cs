@@ -79,6 +79,30 @@ public class CloudAccountTests
     }
 
     [Fact]
+    public async Task ASignOutWhileARefreshIsUnderWayStaysSignedOut()
+    {
+        var folder = Temp.Folder();
+        using var asked = new SemaphoreSlim(0);
+        using var answer = new SemaphoreSlim(0);
+        var slow = new Server((request, body) =>
+        {
+            if (body.Contains("grant_type=refresh_token")) { asked.Release(); answer.Wait(); }
+            return Tokens(request, body);
+        });
+        var account = new CloudAccount(CloudLibrary.Provider.OneDrive, folder, new HttpClient(slow));
+        var (_, verifier, state) = account.Request();
+        await account.FinishAsync($"x://cb?code=abc&state={Uri.EscapeDataString(state)}", verifier, state);
+
+        var refreshing = Task.Run(() => account.Token(true));
+        await asked.WaitAsync();
+        account.SignOut();
+        answer.Release();
+        await refreshing;
+        Assert.False(account.IsSignedIn);
+        Assert.False(File.Exists(Path.Combine(folder, "onedrive.tokens")));
+    }
+
+    [Fact]
     public void RecyclingTakesAFileOutOfItsFolderIntoTheTrash()
     {
         var folder = Temp.Folder();

@@ -51,8 +51,12 @@ public sealed partial class AddinBridge
 
     void MarkSeen()
     {
-        if (IsAddinSeen) return;
-        seen = true;
+        // Checked and set under the lock, so connections arriving together fire it once.
+        lock (gate)
+        {
+            if (IsAddinSeen) return;
+            seen = true;
+        }
 
         if (SeenFile != null)
         {
@@ -87,15 +91,15 @@ public sealed partial class AddinBridge
         lock (gate)
         {
             Events.Add(line);
-            // Memory keeps only the last 300 events; the log file is appended without limit and
-            // write failures are dropped.
+            // Memory keeps only the last 300 events; the log file is appended without limit, one
+            // writer at a time under the lock, and write failures are dropped.
             if (Events.Count > 300) Events.RemoveRange(0, Events.Count - 300);
-        }
 
-        if (LogFile != null)
-        {
-            try { Directory.CreateDirectory(Path.GetDirectoryName(LogFile)!); File.AppendAllText(LogFile, line + Environment.NewLine); }
-            catch (IOException) { }
+            if (LogFile != null)
+            {
+                try { Directory.CreateDirectory(Path.GetDirectoryName(LogFile)!); File.AppendAllText(LogFile, line + Environment.NewLine); }
+                catch (IOException) { }
+            }
         }
     }
 
@@ -472,7 +476,8 @@ public sealed partial class AddinBridge
 
         // Prefers the last 200 lines of the log file, which outlive restarts, over the in-memory
         // events.
-        var log = LogFile != null && File.Exists(LogFile) ? File.ReadAllLines(LogFile).TakeLast(200).ToList() : Events;
+        List<string> log;
+        lock (gate) log = LogFile != null && File.Exists(LogFile) ? File.ReadAllLines(LogFile).TakeLast(200).ToList() : [.. Events];
         lines.Add("");
         lines.Add($"What the bridge did (last {log.Count}):");
         lines.AddRange(log);

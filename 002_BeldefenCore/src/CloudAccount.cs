@@ -116,7 +116,7 @@ public sealed class CloudAccount
 
         try
         {
-            Keep(redeemed with { Account = await AccountAsync(redeemed.Access) });
+            Keep(redeemed with { Account = await AccountAsync(redeemed.Access) }, redeemed);
         }
         catch (Exception)
         {
@@ -129,14 +129,14 @@ public sealed class CloudAccount
         Tokens? old;
         lock (gate)
         {
-            // Tokens are cleared under the lock before the file and network work, so other threads
-            // see the signed-out state at once. The revoke uses the captured access token.
+            // Tokens and their file are cleared under the lock before the network work, so other
+            // threads see the signed-out state at once. The revoke uses the captured access token.
             old    = tokens;
             tokens = null;
-        }
-        if (File.Exists(file))
-        {
-            File.Delete(file);
+            if (File.Exists(file))
+            {
+                File.Delete(file);
+            }
         }
 
         // Dropbox has a way to end the session at the provider too; OneDrive has no such endpoint.
@@ -189,7 +189,7 @@ public sealed class CloudAccount
                 ["grant_type"]    = "refresh_token",
                 ["refresh_token"] = refreshToken,
             }, old);
-            Keep(fresh);
+            Keep(fresh, old);
             return fresh.Access;
         }
         catch (HttpRequestException)
@@ -273,13 +273,22 @@ public sealed class CloudAccount
         }
     }
 
-    private void Keep(Tokens fresh)
+    /// <summary>
+    /// Holds and saves the tokens under the lock, so two saves never write the side file at once.
+    /// Given the tokens they replace, they are kept only while those are still held: a refresh
+    /// or a name that lands after a sign-out, or after another refresh, changes nothing.
+    /// </summary>
+    private void Keep(Tokens fresh, Tokens? replaces = null)
     {
         lock (gate)
         {
+            if (replaces is not null && !ReferenceEquals(tokens, replaces))
+            {
+                return;
+            }
             tokens = fresh;
+            Save(file, fresh);
         }
-        Save(file, fresh);
     }
 
     /// <summary>Seal the tokens and write them, through a side file so a crash never leaves half of them.</summary>

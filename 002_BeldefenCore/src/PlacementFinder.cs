@@ -38,8 +38,8 @@ public static class PlacementFinder
             return new Result(corner, Source.Corner);
 
         // An empty signature field declared in the form comes first.
-        if (EmptyFields(data, document).LastOrDefault() is { } field)
-            return new Result(field, Source.Field);
+        if (EmptyFields(data, document) is { Count: > 0 } fields)
+            return new Result(Latest(fields), Source.Field);
 
         // Reading the text costs more than the field search, and is needed only here.
         var pages = Enumerable.Range(0, document.PageCount)
