@@ -548,10 +548,10 @@ public sealed partial class DocumentView : UserControl
         // Points are points regardless of how large the page is on screen.
         var point = e.GetPosition(view.Layer);
         // A new box takes the selected one's size, centered where the page was tapped.
-        var bottom = places[selectedPlace];
+        var selected = places[selectedPlace];
         // PDF space runs up from the bottom and the screen runs down from the top, hence the flip.
         // With HeightPt 792 and DipPerPoint 1.25, a tap at y 100 lands at 792 - 80 = 712 points.
-        var next = bottom.CenteredAt(view.Index, point.X / view.DipPerPoint,
+        var next = selected.CenteredAt(view.Index, point.X / view.DipPerPoint,
             view.HeightPt - point.Y / view.DipPerPoint, view.WidthPt, view.HeightPt);
         places.Add(next);
         selectedPlace = places.Count - 1;

@@ -232,10 +232,10 @@ public sealed class GuideWindow : Window
             var bytes = await File.ReadAllBytesAsync(file.Path);
             // The import runs off the UI thread so the window keeps responding while the file is
             // processed.
-            var count = await Task.Run(() => CertificateImport.Import(bytes, secret));
+            var imported = await Task.Run(() => CertificateImport.Import(bytes, secret));
             result.Severity = InfoBarSeverity.Success;
             result.Title = L.Get("GuideImported");
-            result.Message = string.Join(", ", count.Select(i => i.Name)) + "\n" +
+            result.Message = string.Join(", ", imported.Select(i => i.Name)) + "\n" +
                 L.Get("GuideImportedReopen");
         }
         catch (CertificateImport.ImportException ex)

@@ -35,7 +35,7 @@ internal static class OutlookAddin
         // Sets the text at once so the line is right before any announcement arrives.
         Refresh();
 
-        // App.Bridge, not L10n.Bridge: the server attaches after InitializePage.
+        // App.Bridge is read when the line loads, not when it is built: the bridge may start later.
         text.Loaded += (_, _) =>
         {
             // Subscribes only if a bridge exists at load time, and drops the handler on unload so

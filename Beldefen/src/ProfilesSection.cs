@@ -123,7 +123,7 @@ sealed class ProfilesSection
             {
                 return Core.SigningCore.WindowsIdentities()
                     .Where(i => i.ForDocumentSigning)
-                    .Select(i => (i.Name, Core.ProfileSigning.Fingerprint(i.Thumbprint) ?? ""))
+                    .Select(i => (i.Name, Fingerprint: Core.ProfileSigning.Fingerprint(i.Thumbprint) ?? ""))
                     .ToList();
             }
             catch (Core.CoreException) { return []; }
@@ -132,8 +132,8 @@ sealed class ProfilesSection
         // Index 0 is the automatic choice with an empty fingerprint. Identities without a
         // fingerprint are dropped so they can't be mistaken for it.
         certificates.Add((L.Get("BestCertificate"), ""));
-        certificates.AddRange(identities.Where(i => i.Item2 != "").Select(i => (i.Item1, i.Item2)));
-        var demo = Core.DemoIdentity.Load().Item1[0];
+        certificates.AddRange(identities.Where(i => i.Fingerprint != ""));
+        var demo = Core.DemoIdentity.Load().Chain[0];
         certificates.Add((string.Format(L.Get("DemoCandidate"), demo.GetNameInfo(
             System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false)),
             Core.ProfileSigning.Fingerprint(demo)));
@@ -481,8 +481,8 @@ sealed class ProfilesSection
             XamlRoot = root(),
             Title = string.Format(L.Get("RestoreTitle"),
                 DateTimeOffset.TryParse(picked.Date, CultureInfo.InvariantCulture,
-                        DateTimeStyles.None, out var conflict)
-                    ? conflict.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) : picked.Date),
+                        DateTimeStyles.None, out var pickedDate)
+                    ? pickedDate.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) : picked.Date),
             Content = new TextBlock { Text = L.Get("RestoreText"), TextWrapping = TextWrapping.Wrap, MaxWidth = 420 },
             PrimaryButtonText = L.Get("Restore"),
             CloseButtonText = L.Get("Cancel"),
