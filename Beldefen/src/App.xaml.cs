@@ -115,7 +115,7 @@ public partial class App : Application
         };
 
         // The port the add-ins expect.
-        Bridge.Start(47823);
+        Bridge.Start(AddinBridge.Port);
     }
 
     // Converts a Word attachment into the PDF Outlook will be asked to sign.

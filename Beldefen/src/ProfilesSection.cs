@@ -256,15 +256,15 @@ sealed class ProfilesSection
             // disk.
             if (side != "name" && picture != null)
             {
-                try { pixels = Core.Pictures.Decode(picture, 1200); }
+                try { pixels = Core.Pictures.Decode(picture, Core.Pictures.MaxPixels); }
                 catch (Core.Pictures.UnreadableException) { }
             }
-            // The preview uses a placeholder name and the current time in a 220 by 66 rect.
+            // The preview uses a placeholder name and the current time, in a standard-size stamp.
             var stamp = Core.SigningCore.StandardStamp(
                 Core.ProfileSigning.Stamp(edited, L.Get("YourName"), DateTimeOffset.Now, false,
-                    new Core.PdfRect(0, 0, 220, 66)),
+                    new Core.PdfRect(0, 0, Core.Placement.StampWidth, Core.Placement.StampHeight)),
                 pixels);
-            SignDialog.Show(preview, stamp, 66, root());
+            SignDialog.Show(preview, stamp, Core.Placement.StampHeight, root());
         }
 
         choose.Click += async (_, _) =>
