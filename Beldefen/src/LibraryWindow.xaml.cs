@@ -588,7 +588,7 @@ public sealed partial class LibraryWindow : Window
 		// picked whichever list came first.
 		var row = AllRows().FirstOrDefault(r => r.Kind == LibraryRow.Kinds.Document
 			&& string.Equals(r.Item.Path, path, StringComparison.OrdinalIgnoreCase)
-			&& (r.Item.Kind == Kind.Signed ? true : library.ItemAt(path)?.Kind == Kind.ToSign));
+			&& (r.Item.Kind == Kind.Signed || library.ItemAt(path)?.Kind == Kind.ToSign));
 		Trace($"select {path}: {(row == null ? "no row" : row.Key)}");
 		if (row == null) return;
 
@@ -698,7 +698,7 @@ public sealed partial class LibraryWindow : Window
 		return item;
 	}
 
-	private static void OpenInNewWindow(string path) => App.Open<DocumentWindow>(new DocumentWindow { }).View.OpenAsync(path);
+	private static void OpenInNewWindow(string path) => App.Open(new DocumentWindow()).View.OpenAsync(path);
 
 	/// <summary>
 	/// /select, opens the folder with the item selected; the quotes keep a path with spaces as one

@@ -361,14 +361,13 @@ sealed class ProfilesSection
                 () => { after = After.Delete; dialog.Hide(); }, "\uE74D"));
         content.Children.Add(extra);
 
-        void Rebuild() => Refresh();
         foreach (var selector in new Microsoft.UI.Xaml.Controls.ComboBox[]
             { certificate, leftSide, language })
-            selector.SelectionChanged += (_, _) => Rebuild();
+            selector.SelectionChanged += (_, _) => Refresh();
         foreach (var toggle in new Microsoft.UI.Xaml.Controls.ToggleSwitch[] { showsReason, timestamp })
-            toggle.Toggled += (_, _) => Rebuild();
+            toggle.Toggled += (_, _) => Refresh();
         foreach (var field in new Microsoft.UI.Xaml.Controls.TextBox[] { reason, location })
-            field.TextChanged += (_, _) => Rebuild();
+            field.TextChanged += (_, _) => Refresh();
         name.TextChanged += (_, _) =>
             dialog.Title = name.Text.Trim() == "" ? L.Get("UntitledProfile") : name.Text.Trim();
 
@@ -490,8 +489,7 @@ sealed class ProfilesSection
         };
         if (await confirm.ShowAsync() != ContentDialogResult.Primary) return;
         // Restore returns the list now stored, which then syncs like a normal save.
-        var restored = await Task.Run(() => Core.Profiles.Restore(Folder, picked.Date));
-        profiles = restored;
+        profiles = await Task.Run(() => Core.Profiles.Restore(Folder, picked.Date));
         if (App.Place.Cloud != null) _ = App.Sync.SyncAsync();
         Refresh();
     }

@@ -694,10 +694,8 @@ internal static class SeveralDialog
         await dialog.ShowAsync();
 
         // What was signed, and nothing else.
-        var signed = new List<string>();
         // A dialog closed before signing returns an empty list.
-        signed.AddRange(batch.Signed.Select(entry => entry.SignedPath!));
-        return signed;
+        return batch.Signed.Select(entry => entry.SignedPath!).ToList();
     }
 
     private static Button Arrow(string glyph, string label, string id)
