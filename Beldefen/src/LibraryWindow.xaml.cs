@@ -499,8 +499,8 @@ public sealed partial class LibraryWindow : Window
 		foreach (var row in AllRows().Where(r => r.Kind == LibraryRow.Kinds.Document && r.Item != null))
 			row.Chosen = chosen.Count > 1 && chosen.Contains(row.Item.Path);
 
-		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } } to)
-			to.SignAllText = chosen.Count > 1 ? string.Format(L.Get("SignSelected"), chosen.Count) : L.Count("SignAllMenu", WaitingPaths(to).Count);
+		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } } toSign)
+			toSign.SignAllText = chosen.Count > 1 ? string.Format(L.Get("SignSelected"), chosen.Count) : L.Count("SignAllMenu", WaitingPaths(toSign).Count);
 
 		if (chosen.Count > 1)
 		{
@@ -542,7 +542,7 @@ public sealed partial class LibraryWindow : Window
 		if (chosen.Count == 0) return;
 		chosen.Clear();
 		foreach (var row in AllRows().Where(r => r.Chosen)) row.Chosen = false;
-		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } } sign) sign.SignAllText = L.Count("SignAllMenu", WaitingPaths(sign).Count);
+		if (rows.FirstOrDefault() is { SignAllText: { Length: > 0 } } toSign) toSign.SignAllText = L.Count("SignAllMenu", WaitingPaths(toSign).Count);
 		SignSelectedButton.Visibility = Visibility.Collapsed;
 	}
 
