@@ -1,7 +1,7 @@
 namespace Beldefen.Core;
 
 /// <summary>
-/// The bulk-signing state machine (SPEC.md §8.2, DESIGN.md §8.2): every file's placements and
+/// The bulk-signing state machine: every file's placements and
 /// how far signing it has come.
 /// </summary>
 public sealed class BatchSigning
@@ -20,14 +20,14 @@ public sealed class BatchSigning
         public byte[]? Data { get; init; }
 
         public int PageCount { get; init; }
-        /// <summary>Every page's size, for the page display (SPEC §8.1).</summary>
+        /// <summary>Every page's size, for the page display.</summary>
         public IReadOnlyList<(double Width, double Height)> PageSizes { get; init; } = Array.Empty<(double, double)>();
         public required IReadOnlyList<Placement> Placements { get; set; }
         /// <summary>Index into <see cref="Placements"/>, never past its end.</summary>
         public int Selected { get; set; }
         /// <summary>The user moved, removed or added a placement on this file; it is theirs now.</summary>
         public bool Adjusted { get; set; }
-        /// <summary>How the first placement was chosen (SPEC §8.1).</summary>
+        /// <summary>How the first placement was chosen.</summary>
         public PlacementFinder.Source Source { get; init; } = PlacementFinder.Source.Corner;
         public Status Status { get; set; }
         /// <summary>Where the signed copy went, once there is one.</summary>
@@ -35,7 +35,7 @@ public sealed class BatchSigning
         /// <summary>Why signing this file failed; only for <see cref="Status.Failed"/>.</summary>
         public string? Failure { get; set; }
 
-        /// <summary>A corner placement is a guess, so the user must look at it (SPEC §8.1, DESIGN §8.2).</summary>
+        /// <summary>A corner placement is a guess, so the user must look at it.</summary>
         public bool NeedsCheck => Data is not null && !Adjusted && Source == PlacementFinder.Source.Corner;
     }
 
@@ -55,7 +55,7 @@ public sealed class BatchSigning
 
     /// <param name="paths">Every PDF the batch takes, in their order. Each is read once: the signing pass reuses the bytes instead of reading the file again.</param>
     /// <param name="unreadable">What a file that cannot be read shows as its reason.</param>
-    /// <param name="suggestPlaces">Passed on to the placement finder (SPEC §8.1).</param>
+    /// <param name="suggestPlaces">Passed on to the placement finder.</param>
     public BatchSigning(IEnumerable<string> paths, string unreadable, bool suggestPlaces = true)
     {
         // ToList makes the file reads happen once, here. A lazy Select would read every file again
@@ -92,7 +92,7 @@ public sealed class BatchSigning
         entry.Adjusted = true;
     }
 
-    /// <summary>Stamp the same image again, where the user dragged it to (SPEC §8.1). Goes to the end.</summary>
+    /// <summary>Stamp the same image again, where the user dragged it to. Goes to the end.</summary>
     public void Add(Entry entry, Placement placement)
     {
         entry.Placements = [.. entry.Placements, placement];
@@ -100,7 +100,7 @@ public sealed class BatchSigning
         entry.Adjusted = true;
     }
 
-    /// <summary>The user crossed one of the candidates out; the one after it, or else the last, is selected (SPEC §8.1). A file is never left without one.</summary>
+    /// <summary>The user crossed one of the candidates out; the one after it, or else the last, is selected. A file is never left without one.</summary>
     public void Remove(Entry entry, int index)
     {
         // A file's only placement cannot be removed, and an index out of range changes nothing.
@@ -112,7 +112,7 @@ public sealed class BatchSigning
         entry.Adjusted = true;
     }
 
-    /// <summary>Sign every waiting file in order and note where each went. <paramref name="sign"/> says how, <paramref name="save"/> where the copy goes. <paramref name="stopsAll"/> marks a failure that fails the rest of the batch with the same reason, instead of trying each remaining file (SPEC §7.7). <paramref name="changed"/> is for a host that renders while signing.</summary>
+    /// <summary>Sign every waiting file in order and note where each went. <paramref name="sign"/> says how, <paramref name="save"/> where the copy goes. <paramref name="stopsAll"/> marks a failure that fails the rest of the batch with the same reason, instead of trying each remaining file. <paramref name="changed"/> is for a host that renders while signing.</summary>
     public void SignAll(Func<Entry, byte[]> sign, Func<byte[], Entry, string> save, Func<Exception, string> describe, Func<Exception, bool>? stopsAll = null, Action<Entry>? changed = null)
     {
         // Only entries waiting when the call starts are taken. Signed and failed entries,

@@ -3,12 +3,11 @@ using System.Security.Cryptography.X509Certificates;
 namespace Beldefen.Core;
 
 /// <summary>
-/// Import a PKCS#12 file (SPEC.md §7.8) into the current user's Windows certificate store
-/// (DESIGN.md §6.2, §6.3).
+/// Import a PKCS#12 file into the current user's Windows certificate store.
 /// </summary>
 /// <remarks>
 /// Uses <see cref="X509CertificateLoader.LoadPkcs12Collection(byte[], string?, X509KeyStorageFlags, Pkcs12LoaderLimits?)"/>,
-/// the replacement for the obsoleted constructor and <c>Collection.Import</c> (DESIGN §6.3).
+/// the replacement for the obsoleted constructor and <c>Collection.Import</c>.
 /// </remarks>
 public static partial class CertificateImport
 {

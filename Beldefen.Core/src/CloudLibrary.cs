@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace Beldefen.Core;
 
-/// The shared cloud library of BELDEFEN (MICROSOFT_CLOUD.md §3): OneDrive, with the
+/// The shared cloud library of BELDEFEN: OneDrive, with the
 /// signer's own Microsoft account, and Dropbox for a non-Microsoft one. One folder the
 /// signer owns, one code that must not mistake any other machine it appears on for a
 /// deletion. All of it is in the engine; this is the marshalling.

@@ -1,6 +1,6 @@
 namespace Beldefen.Core;
 
-/// Managing a selection (SIGNING_FLOW.md §1 and §7): signing the marked documents and
+/// Managing a selection: signing the marked documents and
 /// opening them in the place you put theirs, or moving your placements onto the others.
 /// Knowing a placement's meaning, reading its page, reading, writing and moving a
 /// document.
@@ -12,8 +12,8 @@ public static class FileManagerSigning
     /// how far, in points (five millimetres), one placement may be from another and count as the same place
     public const double PlaceTolerance = 14.173228346456694;
 
-    /// Files whose pages share a size and place their spots alike (SIGNING_FLOW.md
-    /// §7.1), one entry per group.
+    /// Files whose pages share a size and place their spots alike, one entry
+    /// per group.
     public static List<List<BatchSigning.Entry>> Groups(IEnumerable<BatchSigning.Entry> entries)
     {
         var groups = new List<List<BatchSigning.Entry>>();
@@ -28,7 +28,7 @@ public static class FileManagerSigning
         return groups;
     }
 
-    /// Whether two files are one set of forms in one place (SIGNING_FLOW.md §7.1): the
+    /// Whether two files are one set of forms in one place: the
     /// same page sizes from the end and the first placements meeting on every face.
     public static bool SamePlace(BatchSigning.Entry a, BatchSigning.Entry b)
     {
@@ -51,7 +51,7 @@ public static class FileManagerSigning
             && Math.Abs(pa.Rect.Height - pb.Rect.Height) <= PlaceTolerance;
     }
 
-    /// Putting one form's signature onto its partners (SIGNING_FLOW.md §7.3): keep the
+    /// Putting one form's signature onto its partners: keep the
     /// distance from the end, make the names unused, ask only when the places differ.
     public static void Apply(IEnumerable<List<BatchSigning.Entry>> groups)
     {
@@ -74,7 +74,7 @@ public static class FileManagerSigning
         }
     }
 
-    /// The sibling speaking the language the document's own folder does not (§1.7).
+    /// The sibling speaking the language the document's own folder does not.
     public static readonly string[] FolderNames = ["Signed", "Podepsáno"];
 
     /// <summary>

@@ -8,8 +8,8 @@ public sealed class LibraryException(LibraryException.Reason why, string name) :
     public string Name { get; } = name;
 }
 
-/// The cabinet on this machine, kept in the shape the cloud ones are kept in
-/// (MICROSOFT_CLOUD.md §3.7): one root folder, with the two folders "To Sign" and
+/// The cabinet on this machine, kept in the shape the cloud ones are kept in:
+/// one root folder, with the two folders "To Sign" and
 /// "Signed", with whatever folders the people made kept as made, and filed documents
 /// travelling with their folder.
 public sealed class Library
@@ -29,7 +29,7 @@ public sealed class Library
 
     public sealed record Item(string Path, Kind Kind, DateTime Modified, string Folder)
     {
-        /// the name of the document, which is the name of the file (RENAMING.md §1)
+        /// the name of the document, which is the name of the file
         public string Name => System.IO.Path.GetFileNameWithoutExtension(Path);
     }
 
@@ -121,7 +121,7 @@ public sealed class Library
 
     /// Files added for signing, steering around names which are taken. A file which is
     /// the same as one of them answers with that one instead, so that signing it again
-    /// cannot leave two copies of everything around (RENAMING.md §1.7).
+    /// cannot leave two copies of everything around.
     public string AddToSign(byte[] pdf, string name, string folder = "")
     {
         var waiting = Directory(Kind.ToSign, folder);
@@ -134,8 +134,7 @@ public sealed class Library
     }
 
     /// Files a signed result: in the folder you said, else in the folder of the document
-    /// it was signed from; one which was waiting leaves the waiting tree
-    /// (SIGNING_FLOW.md §1.5).
+    /// it was signed from; one which was waiting leaves the waiting tree.
     public string SaveSigned(byte[] signed, string originalName, string suffix, string? original = null,
         string? folder = null)
     {
@@ -150,9 +149,9 @@ public sealed class Library
         return target;
     }
 
-    /// Making an empty folder in a folder of the cabinet's own choosing (RENAMING.md §3.2),
-    /// both places, since a folder is where the matching documents of the two trees are
-    /// (§3.4). Its name is the only one of its own level.
+    /// Making an empty folder in a folder of the cabinet's own choosing,
+    /// both places, since a folder is where the matching documents of the two trees are.
+    /// Its name is the only one of its own level.
     public string CreateFolder(string name, string parent = "")
     {
         // Only the new leaf is checked; `parent` is taken as given.
