@@ -45,22 +45,22 @@ public static partial class CertificateImport
 
         // Certificates without a private key are only chain members and do not count as imported
         // identities.
-        var processMine = certs.Where(c => c.HasPrivateKey).ToList();
-        if (processMine.Count == 0) throw new ImportException(Failure.NoPrivateKey);
+        var keyed = certs.Where(c => c.HasPrivateKey).ToList();
+        if (keyed.Count == 0) throw new ImportException(Failure.NoPrivateKey);
 
         // Already in the store with their private key: importing again must change nothing.
         using var my = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         my.Open(OpenFlags.ReadWrite);
         // A matching thumbprint alone is not enough. A copy in the store without its key does not
         // count as already imported.
-        var already = processMine.Where(c => my.Certificates.Find(X509FindType.FindByThumbprint, c.Thumbprint, validOnly: false)
+        var already = keyed.Where(c => my.Certificates.Find(X509FindType.FindByThumbprint, c.Thumbprint, validOnly: false)
                                               .Any(m => m.HasPrivateKey)).Select(c => c.Thumbprint).ToHashSet();
 
         using var ca = new X509Store(StoreName.CertificateAuthority, StoreLocation.CurrentUser);
         ca.Open(OpenFlags.ReadWrite);
         // Everything this file holds is already here with its key: there is nothing to decide
-        if (already.Count == processMine.Count)
-            return [.. processMine.Select(Describe)];
+        if (already.Count == keyed.Count)
+            return [.. keyed.Select(Describe)];
 
         // This load persists a key for every keyed certificate in the file, including those
         // already in the store. The loop after the try removes those extra copies.
@@ -92,7 +92,7 @@ public static partial class CertificateImport
 
         // Both the newly added and the already present keyed certificates are returned, in the
         // order of the first load.
-        return [.. processMine.Select(Describe)];
+        return [.. keyed.Select(Describe)];
     }
 
     private static Imported Describe(X509Certificate2 c) => new(c.GetNameInfo(X509NameType.SimpleName, false), c.Thumbprint, c.NotAfter);

@@ -72,9 +72,8 @@ public static class CloudLibrary
         catch (Exception) { return 1; }
     };
 
-    /// What a move on this machine went through, written into the same file
-    /// LocalLibrary.Move writes, so that the RENAME that comes next can be recognised as
-    /// a rename there and not as delete-and-add.
+    /// What a move on this machine went through, written into the library's move journal,
+    /// so that the next sync can recognise it as a rename there and not as delete-and-add.
     public static void JournalMove(string root, string from, string to)
     {
         int status = Native.beldefen_cloud_journal_move(

@@ -169,13 +169,13 @@ public sealed class Library
     /// Windows will not take.
     public static string CheckedName(string name)
     {
-        var t = name.Trim();
+        var trimmed = name.Trim();
         // Checked after trimming, though the exception reports the name as given. A leading dot
         // would make the folder invisible to Walk.
-        if (t == "" || t.StartsWith('.') || t.EndsWith('.') || t.Length > 200
-            || t.IndexOfAny(['/', '\\', ':', '*', '?', '"', '<', '>', '|']) >= 0)
+        if (trimmed == "" || trimmed.StartsWith('.') || trimmed.EndsWith('.') || trimmed.Length > 200
+            || trimmed.IndexOfAny(['/', '\\', ':', '*', '?', '"', '<', '>', '|']) >= 0)
             throw new LibraryException(LibraryException.Reason.BadName, name);
-        return t;
+        return trimmed;
     }
 
     /// Whether a document is already in a folder as it is, same bytes and the same name.

@@ -4,15 +4,15 @@ using System.Security.Cryptography.X509Certificates;
 namespace Beldefen.Core;
 
 /// <summary>
-/// Carries a signing profile's choices out to <see cref="Signer"/>: reads the certificate a
+/// Carries a signing profile's choices out to <see cref="SigningCore"/>: reads the certificate a
 /// profile remembers and works out whether its stamp shows a face. <see cref="Profile"/> stays
 /// pure data; this is where policy becomes options.
 /// </summary>
 public static class ProfileSigning
 {
     /// <summary>
-    /// The fingerprint a profile can remember a certificate by, in the form
-    /// <see cref="VerifiedCertificate.Fingerprint"/> uses: uppercase hex of the SHA-256 of the DER.
+    /// The fingerprint a profile can remember a certificate by: uppercase hex of the SHA-256 of
+    /// the DER.
     /// </summary>
     public static string Fingerprint(X509Certificate2 certificate)
         => Convert.ToHexString(SHA256.HashData(certificate.RawData));

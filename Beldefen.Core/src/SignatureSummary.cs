@@ -32,24 +32,24 @@ public sealed record SignatureSummary
 
     public static SignatureSummary Of(VerifiedSignature v)
     {
-        Verdict Status;
-        Why? Reason = null;
+        Verdict status;
+        Why? reason = null;
         switch (v.Status)
         {
-            case "valid": Status = Verdict.Valid; break;
+            case "valid": status = Verdict.Valid; break;
             case "indeterminate":
-                Status = Verdict.Unknown;
+                status = Verdict.Unknown;
                 // Unsupported wins over trust; a null Trusted means trust was never checked rather
                 // than refused.
-                Reason = v.Unsupported ? Why.UnsupportedKind : v.Trusted is null ? Why.CertificateNotChecked : Why.NotTrusted;
+                reason = v.Unsupported ? Why.UnsupportedKind : v.Trusted is null ? Why.CertificateNotChecked : Why.NotTrusted;
                 break;
             // Any status other than valid or indeterminate, including an unrecognised one, is
             // Invalid.
             default:
-                Status = Verdict.Invalid;
+                status = Verdict.Invalid;
                 // The first failed check names the reason; when none of them failed,
                 // CertificateNotValidThen is what remains.
-                Reason = !v.Integrity ? Why.DocumentChanged
+                reason = !v.Integrity ? Why.DocumentChanged
                     : !v.SignatureValid ? Why.SignatureDamaged
                     : v.Modification == "content" ? Why.ContentChangedAfter
                     : v.Revocation == "revoked" ? Why.Revoked
@@ -59,14 +59,14 @@ public sealed record SignatureSummary
         }
         var notes = new List<Note>();
         // Notes qualify a verdict that stands, so an invalid one carries none.
-        if (Status != Verdict.Invalid)
+        if (status != Verdict.Invalid)
         {
             if (v.Modification == "annotations") notes.Add(Note.AnnotationsChanged);
             if (v.Modification == "signatures") notes.Add(Note.MoreSignatures);
             // A document timestamp is not flagged for an unchecked revocation.
             if (v.Revocation is null && !v.DocumentTimestamp) notes.Add(Note.RevocationNotChecked);
         }
-        return new SignatureSummary { Verification = v, Status = Status, Reason = Reason, Notes = notes };
+        return new SignatureSummary { Verification = v, Status = status, Reason = reason, Notes = notes };
     }
 
     /// <summary>The worst verdict among them, so the document earns exactly what its weakest

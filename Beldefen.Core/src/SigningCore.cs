@@ -17,16 +17,16 @@ public static class SigningCore
         if (online) config["online"] = true;
         if (additionalAnchors is not null)
             config["additionalAnchors"] = new JsonArray(additionalAnchors.Select(a => (JsonNode)Convert.ToBase64String(a)).ToArray());
-        Native.Check(Native.beldefen_verify_pdf(pdf, (nuint)pdf.Length, Native.C(config.ToJsonString()), out var h, out var err), err);
-        var result = JsonSerializer.Deserialize<VerifyResult>(Native.Take(h), Json);
+        Native.Check(Native.beldefen_verify_pdf(pdf, (nuint)pdf.Length, Native.C(config.ToJsonString()), out var output, out var err), err);
+        var result = JsonSerializer.Deserialize<VerifyResult>(Native.Take(output), Json);
         // A missing or null list yields an empty result, never null.
         return result?.Signatures ?? [];
     }
 
     public static IReadOnlyList<WindowsIdentity> WindowsIdentities()
     {
-        Native.Check(Native.beldefen_windows_identities(out var h, out var err), err);
-        var result = JsonSerializer.Deserialize<IdentitiesResult>(Native.Take(h), Json);
+        Native.Check(Native.beldefen_windows_identities(out var output, out var err), err);
+        var result = JsonSerializer.Deserialize<IdentitiesResult>(Native.Take(output), Json);
         return result?.Identities ?? [];
     }
 
@@ -34,22 +34,22 @@ public static class SigningCore
     {
         var json = Native.C(JsonSerializer.Serialize(options, Json));
         // Without an image, a null buffer and zero dimensions are passed.
-        Native.Check(Native.beldefen_standard_stamp(json, image?.Rgba, (nuint)(image?.Width ?? 0), (nuint)(image?.Height ?? 0), out var h, out var length, out var err), err);
-        return Native.Take(h, length);
+        Native.Check(Native.beldefen_standard_stamp(json, image?.Rgba, (nuint)(image?.Width ?? 0), (nuint)(image?.Height ?? 0), out var output, out var length, out var err), err);
+        return Native.Take(output, length);
     }
 
     public static Pixels SignatureInk(Pixels picture)
     {
-        Native.Check(Native.beldefen_signature_ink(picture.Rgba, (nuint)picture.Width, (nuint)picture.Height, out var h, out var width, out var height, out var err), err);
+        Native.Check(Native.beldefen_signature_ink(picture.Rgba, (nuint)picture.Width, (nuint)picture.Height, out var output, out var width, out var height, out var err), err);
         // The result is RGBA at four bytes per pixel, so a 200 by 50 ink image takes 40,000 bytes.
-        return new Pixels((int)width, (int)height, Native.Take(h, width * height * 4));
+        return new Pixels((int)width, (int)height, Native.Take(output, width * height * 4));
     }
 
     public static byte[] SignWithWindowsIdentity(byte[] pdf, SignOptions options, byte[]? stamp, string? thumbprint, bool allowUserInteraction)
     {
         Native.Check(Native.beldefen_sign_pdf_windows(pdf, (nuint)pdf.Length, Native.C(JsonSerializer.Serialize(options, Json)),
-            stamp, (nuint)(stamp?.Length ?? 0), Native.C(thumbprint), allowUserInteraction ? 1 : 0, out var h, out var length, out var err), err);
-        return Native.Take(h, length);
+            stamp, (nuint)(stamp?.Length ?? 0), Native.C(thumbprint), allowUserInteraction ? 1 : 0, out var output, out var length, out var err), err);
+        return Native.Take(output, length);
     }
 
     public static byte[] SignWithKey(byte[] pdf, SignOptions options, byte[]? stamp, IReadOnlyList<X509Certificate2> chain, AsymmetricAlgorithm key)
@@ -64,8 +64,8 @@ public static class SigningCore
         {
             Native.Check(Native.beldefen_sign_pdf(pdf, (nuint)pdf.Length, Native.C(JsonSerializer.Serialize(options, Json)),
                 stamp!, (nuint)(stamp?.Length ?? 0), [.. pins.Select(p => p.AddrOfPinnedObject())], [.. ders.Select(d => (nuint)d.Length)],
-                (nuint)ders.Count, callback, GCHandle.ToIntPtr(context), out var h, out var length, out var err), err);
-            return Native.Take(h, length);
+                (nuint)ders.Count, callback, GCHandle.ToIntPtr(context), out var output, out var length, out var err), err);
+            return Native.Take(output, length);
         }
         finally
         {

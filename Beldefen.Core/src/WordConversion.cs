@@ -102,14 +102,14 @@ public static class WordConversion
     /// <param name="token">Gets a token for the account.</param>
     public static byte[] WithMicrosoft(byte[] word, string name, Func<bool, string?> token)
     {
-        var ask = CloudLibrary.TokenCallback(token);
+        var callback = CloudLibrary.TokenCallback(token);
         int code = Native.beldefen_word_to_pdf(word, new nuint((ulong)word.Length),
             Native.C(new System.Text.Json.Nodes.JsonObject { ["name"] = name }.ToJsonString(null)),
-            ask, IntPtr.Zero, out var pdf, out var pdfLength, out var jsonPtr);
+            callback, IntPtr.Zero, out var pdf, out var pdfLength, out var error);
         // Keeps the callback delegate reachable until the native call has returned, so the garbage
         // collector cannot collect it while native code may still call it.
-        GC.KeepAlive(ask);
-        Native.Check(code, jsonPtr);
+        GC.KeepAlive(callback);
+        Native.Check(code, error);
         return Native.Take(pdf, pdfLength);
     }
 
