@@ -209,7 +209,7 @@ public sealed partial class LibrarySync
     public static int CopyLibrary(string from, string into)
     {
         var copied = 0;
-        foreach (var section in new[] { "To Sign", "Signed" })
+        foreach (var section in new[] { Library.ToSignFolder, Library.SignedFolder })
         {
             var source = Path.Combine(from, section);
             if (!Directory.Exists(source)) continue;

@@ -81,7 +81,7 @@ public static class ProfileSigning
     {
         if (!ShowsPicture(profile, picturePath)) return null;
         // An unreadable portrait drops the face instead of stopping the signing.
-        try { return Pictures.Decode(File.ReadAllBytes(picturePath!), 1200); }
+        try { return Pictures.Decode(File.ReadAllBytes(picturePath!), Pictures.MaxPixels); }
         catch (Exception e) when (e is IOException or Pictures.UnreadableException) { return null; }
     }
 
