@@ -9,11 +9,11 @@ namespace Beldefen.Core;
 /// Uses <see cref="X509CertificateLoader.LoadPkcs12Collection(byte[], string?, X509KeyStorageFlags, Pkcs12LoaderLimits?)"/>,
 /// the replacement for the obsoleted constructor and <c>Collection.Import</c>.
 /// </remarks>
-public static partial class CertificateImport
+public static class CertificateImport
 {
     public sealed record Imported(string Name, string Thumbprint, DateTime NotAfter);
 
-    public sealed partial class ImportException : Exception
+    public sealed class ImportException : Exception
     {
         public ImportException(Failure why) : base($"The certificate could not be imported: {why}") => Why = why;
 

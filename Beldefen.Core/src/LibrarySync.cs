@@ -6,7 +6,7 @@ namespace Beldefen.Core;
 /// <remarks>
 /// Goes round again when asked while it is working. Never runs twice at once.
 /// </remarks>
-public sealed partial class LibrarySync
+public sealed class LibrarySync
 {
     private readonly LibraryPlace place;
     private readonly Func<string, Func<bool, string?>> tokens;

@@ -45,8 +45,7 @@ public static class WordConversion
                 // inside the temporary folder.
                 var path = Path.Combine(folder.FullName, Path.GetFileName(name));
                 File.WriteAllBytes(path, word);
-                var made = withWord(path);
-                return (made, Source.Word);
+                return (withWord(path), Source.Word);
             }
             catch (ConversionException failure) when (failure.Why == Reason.WordFailed)
             {
@@ -103,7 +102,7 @@ public static class WordConversion
     public static byte[] WithMicrosoft(byte[] word, string name, Func<bool, string?> token)
     {
         var callback = CloudLibrary.TokenCallback(token);
-        int code = Native.beldefen_word_to_pdf(word, new nuint((ulong)word.Length),
+        int code = Native.beldefen_word_to_pdf(word, (nuint)word.Length,
             Native.C(new System.Text.Json.Nodes.JsonObject { ["name"] = name }.ToJsonString(null)),
             callback, IntPtr.Zero, out var pdf, out var pdfLength, out var error);
         // Keeps the callback delegate reachable until the native call has returned, so the garbage
@@ -145,11 +144,11 @@ public static class WordConversion
                 var documents = word.Documents;
                 if (documents is null)
                     throw new ConversionException(Reason.NoWay, "Word gives no documents here (no desktop session)");
-                dynamic opened;
+                dynamic document;
                 try
                 {
                     // Opened read-only, kept out of the recent files list and not shown.
-                    opened = documents.Open(path, false, true, false, "\u0001parafa", "\u0001parafa", false,
+                    document = documents.Open(path, false, true, false, "\u0001parafa", "\u0001parafa", false,
                         Type.Missing, Type.Missing,
                         Type.Missing, Type.Missing, false);
                 }
@@ -157,9 +156,8 @@ public static class WordConversion
                 {
                     throw new ConversionException(Reason.WordFailed, refused.Message);
                 }
-                if (opened is null)
+                if (document is null)
                     throw new ConversionException(Reason.NoWay, "Word opens no documents here (no desktop session)");
-                dynamic document = opened;
                 try
                 {
                     try { document.ExportAsFixedFormat(output, 17); }
