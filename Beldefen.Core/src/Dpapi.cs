@@ -48,10 +48,10 @@ static class Dpapi
         try
         {
             var input = new Blob { Size = data.Length, Data = d.AddrOfPinnedObject() };
-            var effective = new Blob { Size = entropy.Length, Data = e.AddrOfPinnedObject() };
+            var entropyBlob = new Blob { Size = entropy.Length, Data = e.AddrOfPinnedObject() };
             bool ok = protect
-                ? CryptProtectData(ref input, "Beldefen", ref effective, 0, 0, UiForbidden, out var output)
-                : CryptUnprotectData(ref input, 0, ref effective, 0, 0, UiForbidden, out output);
+                ? CryptProtectData(ref input, "Beldefen", ref entropyBlob, 0, 0, UiForbidden, out var output)
+                : CryptUnprotectData(ref input, 0, ref entropyBlob, 0, 0, UiForbidden, out output);
             // Unprotecting with entropy other than what Protect was given fails here.
             if (!ok) throw new CryptographicException(Marshal.GetLastWin32Error());
             // The output buffer belongs to Windows and is released with LocalFree once copied.
